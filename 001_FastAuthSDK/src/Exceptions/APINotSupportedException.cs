@@ -1,0 +1,14 @@
+using System.Net.Http;
+
+namespace FastAuthSDK.Exceptions
+{
+    public class APINotSupportedException : IxranixException
+    {
+        public string API { get; }
+
+        public APINotSupportedException(string api, string message, HttpResponseMessage serverResponse) : base(message, (System.Exception)null, serverResponse)
+        {
+            API = api;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FastAuthSDK.Exceptions
+{
+    public class RegisteredLicenseNotFoundException : FastAuthException
+    {
+        public RegisteredLicenseNotFoundException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FastAuthSDK.Models
+{
+    public enum RegistrationStatus
+    {
+        SUCCESS, ERROR
+    }
+}

@@ -1,0 +1,10 @@
+namespace PriviLia
+{
+    //Enum for Custom PIN results
+    public enum CustomPinAuthenticationResult
+    {
+        Authenticated,
+        Locked,
+        NotAuthenticated
+    }
+}

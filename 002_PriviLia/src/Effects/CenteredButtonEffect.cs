@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace PriviLia.Effects
+{
+    public class CenteredButtonEffect : RoutingEffect
+    {
+        public CenteredButtonEffect() : base("Ixranix.CenteredButtonEffect")
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace PriviLia.Effects
+{
+    public class MultilineButtonEffect : RoutingEffect
+    {
+        public MultilineButtonEffect() : base("Ixranix.MultilineButtonEffect")
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace PriviLia.Helpers
+{
+    public enum QRReaders
+    {
+        ZXING,
+        SCANDIT
+    }
+}

@@ -1,0 +1,10 @@
+namespace PriviLia.Models
+{
+    public enum AuthMethod
+    {
+        DEEPLINK,
+        QR,
+        PUSH,
+        DEFAULT
+    }
+}

@@ -1,0 +1,8 @@
+namespace PriviLia.Models
+{
+    public enum AuthType
+    {
+        AUTHENTICATION,
+        TRANSACTION_SIGNATURE
+    }
+}

@@ -1,0 +1,14 @@
+using System.Globalization;
+
+namespace PriviLia.Services
+{
+    /// <summary>
+    /// Services for setting/getting app Language
+    /// </summary>
+    public interface ILocalize
+    {
+        CultureInfo GetCurrentCultureInfo();
+
+        void SetLocale(CultureInfo ci);
+    }
+}

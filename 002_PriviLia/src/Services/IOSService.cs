@@ -1,0 +1,7 @@
+namespace PriviLia.Services
+{
+    public interface IOSService
+    {
+        bool IsRooted();
+    }
+}

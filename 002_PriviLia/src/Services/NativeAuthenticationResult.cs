@@ -1,0 +1,9 @@
+namespace PriviLia.Services
+{
+    public enum NativeAuthenticationResult
+    {
+        NotAvailable,
+        Authenticated,
+        NotAuthenticated
+    }
+}

@@ -1,0 +1,68 @@
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using Xamarin.Forms;
+
+namespace PriviLia.UIComponents
+{
+    /// <summary>
+    /// Keeps Children in step with an observable collection of views bound to Items.
+    /// </summary>
+    class BindableStackLayout : StackLayout
+    {
+        /// <summary>
+        /// Only changes made after a collection is assigned are mirrored. Views already in it are
+        /// not added, and a collection that is later replaced keeps its handler.
+        /// </summary>
+        public static readonly BindableProperty ItemsProperty = BindableProperty.Create(
+            propertyName: "Items",
+            returnType: typeof(ObservableCollection<View>),
+            declaringType: typeof(BindableStackLayout),
+            defaultValue: default(ObservableCollection<View>),
+            propertyChanged: (b, o, n) =>
+            {
+                (n as ObservableCollection<View>).CollectionChanged += (coll, arg) =>
+                {
+                    // Only Add and Remove reach Children. Replace, Move and Reset leave Children
+                    // unchanged, so those edits are not shown.
+                    switch (arg.Action)
+                    {
+                        case NotifyCollectionChangedAction.Add:
+                            foreach (View e in arg.NewItems)
+                            {
+                                (b as BindableStackLayout).Children.Add(e);
+                            }
+                            break;
+
+                        case NotifyCollectionChangedAction.Remove:
+                            foreach (View i in arg.OldItems)
+                            {
+                                (b as BindableStackLayout).Children.Remove(i);
+                            }
+
+                            break;
+
+                        case NotifyCollectionChangedAction.Replace:
+                            break;
+
+                        case NotifyCollectionChangedAction.Move:
+                            break;
+                    }
+                };
+            });
+
+        public ObservableCollection<View> Items
+        {
+            get => (ObservableCollection<View>)GetValue(ItemsProperty);
+            set
+            {
+                if (object.Equals(Items, value))
+                {
+                    return;
+                }
+
+                SetValue(ItemsProperty, value);
+                OnPropertyChanged(nameof(Items));
+            }
+        }
+    }
+}

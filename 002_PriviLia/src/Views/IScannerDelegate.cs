@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace PriviLia.Views
+{
+    public interface IScannerDelegate
+    {
+        Task DidScan(string symbology, string code);
+    }
+}
