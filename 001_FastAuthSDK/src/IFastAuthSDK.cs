@@ -3,7 +3,7 @@ using FastAuthSDK.HTTPClients;
 using FastAuthSDK.i18n;
 using FastAuthSDK.Models;
 using FastAuthSDK.Storage;
-using FastAuthSDK.Util;
+using FastAuthSDK.Utilities;
 using OtpNet;
 using System;
 using System.Collections.Generic;

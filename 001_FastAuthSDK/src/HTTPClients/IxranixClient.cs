@@ -19,6 +19,8 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xamarin.Essentials;
+using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
+using SignatureException = FastAuthSDK.Exceptions.SignatureException;
 
 namespace FastAuthSDK.HTTPClients
 {

@@ -42,6 +42,11 @@ namespace FastAuthSDK.Models
             return fastAuthLicense.SignTransaction(Encoding.UTF8.GetBytes(Base64Challenge));
         }
 
+        public static NotificationChallenge FromBase64(string base64Challenge)
+        {
+            return ChallengeUtilities.Parse(base64Challenge, (data, signature) => new NotificationChallenge(NotificationChallengeData.From(data), signature, base64Challenge));
+        }
+
         private NotificationChallenge(NotificationChallengeData data, byte[] signature, string base64Challenge)
         {
             Data = data;
