@@ -548,6 +548,16 @@ namespace PriviLia.ViewModels
 
         public async Task LoadNotificationsAsync()
         {
+            try
+            {
+                var notifications = await CrossFastAuthSDK.Current.GetNotificationsAsync(null);
+                NotificationChallenges = notifications.Select(notification => NotificationChallenge.FromBase64(notification.Challenge)).ToList();
+                ViewNotificationsToolbarText = $"{AppResources.NOTIFICATIONS_TITLE} ({NotificationChallenges.Count})";
+            }
+            catch (Exception)
+            {
+                ViewNotificationsToolbarText = AppResources.ERROR_FAIL_TO_RETRIEVE_NOTIFICATIONS;
+            }
         }
 
         public async void InitModel()
