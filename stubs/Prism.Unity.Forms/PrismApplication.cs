@@ -49,7 +49,7 @@ namespace Prism.Unity
         {
             if (!_views.TryGetValue(name, out var viewType))
                 throw new InvalidOperationException($"No page is registered for navigation as '{name}'.");
-            var page = (Page)_container.Resolve(viewType);
+            var page = (Page)Activator.CreateInstance(viewType);
             if (page.BindingContext == null && ViewModelLocator.GetAutowireViewModel(page) == null)
                 ViewModelLocator.SetAutowireViewModel(page, true);
             if (page is NavigationPage navigationPage)

@@ -57,16 +57,18 @@ namespace ZXing.Net.Mobile.Forms
         /// <summary>A QR code holding this text in front of the camera; false when nothing was read.</summary>
         public bool Scan(string text)
         {
-            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0,
+            var modules = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, 0, 0,
                 new Dictionary<EncodeHintType, object> { { EncodeHintType.CHARACTER_SET, "UTF-8" }, { EncodeHintType.MARGIN, 4 } });
-            var pixels = new byte[matrix.Width * matrix.Height];
-            for (int y = 0; y < matrix.Height; y++)
-                for (int x = 0; x < matrix.Width; x++)
-                    pixels[y * matrix.Width + x] = matrix[x, y] ? (byte)0 : (byte)255;
+            const int scale = 4;
+            int width = modules.Width * scale, height = modules.Height * scale;
+            var pixels = new byte[width * height];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    pixels[y * width + x] = modules[x / scale, y / scale] ? (byte)0 : (byte)255;
             var hints = new Dictionary<DecodeHintType, object> { { DecodeHintType.CHARACTER_SET, "UTF-8" } };
             if (Options.TryHarder == true) hints[DecodeHintType.TRY_HARDER] = true;
             if (Options.PossibleFormats.Count > 0) hints[DecodeHintType.POSSIBLE_FORMATS] = Options.PossibleFormats;
-            var image = new BinaryBitmap(new HybridBinarizer(new RGBLuminanceSource(pixels, matrix.Width, matrix.Height, RGBLuminanceSource.BitmapFormat.Gray8)));
+            var image = new BinaryBitmap(new HybridBinarizer(new RGBLuminanceSource(pixels, width, height, RGBLuminanceSource.BitmapFormat.Gray8)));
             var result = new MultiFormatReader().decode(image, hints);
             return result != null && Scan(result);
         }
