@@ -5,7 +5,6 @@ using Prism.Navigation;
 using Prism.Commands;
 using Prism.Services;
 using Xamarin.Essentials;
-using PriviLia.Enums;
 using Xamarin.Forms;
 
 namespace PriviLia.ViewModels

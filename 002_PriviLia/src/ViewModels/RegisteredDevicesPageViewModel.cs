@@ -10,20 +10,18 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using FastAuthSDK;
 using FastAuthSDK.Exceptions;
-using FastAuthSDK.Interfaces;
 using FastAuthSDK.Models;
 using Prism.Commands;
 using Prism.Navigation;
 using Prism.Services;
 using PriviLia.Helpers;
-using PriviLia.Resx;
 using PriviLia.Services;
+using PriviLia.Services.Util;
 using PriviLia.Views;
 using PriviLia.Views.Templates;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using ZXing.Net.Mobile.Forms;
-using static PriviLia.Helpers.SettingsBase;
 using BarcodeFormat = ZXing.BarcodeFormat;
 
 

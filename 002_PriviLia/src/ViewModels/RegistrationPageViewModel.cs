@@ -15,6 +15,7 @@ using Prism.Services;
 using PriviLia.Helpers;
 using PriviLia.Models;
 using PriviLia.Services;
+using PriviLia.Services.Util;
 using PriviLia.Views;
 using PriviLia.Views.Templates;
 using Xamarin.Forms;
@@ -183,7 +184,7 @@ namespace PriviLia.ViewModels
                             var licenses = ixranixHelper.GetLicenses(authenticationResult.AccessToken);
                             if (licenses == null || licenses.Count == 0)
                             {
-                                var registrationData = ixranixHelper.GetRegistrationData(authenticationResult.AccessToken);
+                                var registrationData = ixranixHelper.GetRegistrationData(authenticationResult.AccessToken, null);
                                 if (Helpers.Settings.IsAlreadyRegisteredToken(registrationData.SerialNumber))
                                 {
                                     Device.BeginInvokeOnMainThread(async () =>

@@ -3,7 +3,6 @@ using ZXing.Mobile;
 using Plugin.Clipboard;
 using Plugin.Vibrate;
 using PriviLia.Models;
-using PriviLia.Services.GenericReposiotry;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using PriviLia.Services;
