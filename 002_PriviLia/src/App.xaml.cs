@@ -133,6 +133,7 @@ namespace PriviLia
         protected override void OnStart()
         {
             base.OnStart();
+            isRunningForeground = true;
 
         }
 

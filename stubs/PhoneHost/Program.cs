@@ -1,6 +1,5 @@
-// Stands in for the phone OS starting the app process: for now it only brings up the platform
-// base (platform services and the main thread) and keeps the main loop running until stdin ends.
-// The app start and the typed commands come with the phone host's own issue.
+// Stands in for the phone OS starting the app: the host reads typed commands, one a line (also
+// from a piped file), and prints the screen after each. IXRANIX_URL names the server.
 using System;
 
 namespace PhoneHost
@@ -9,8 +8,14 @@ namespace PhoneHost
     {
         public static int Main(string[] args)
         {
-            Platform.Init();
-            while (Console.ReadLine() != null) Platform.MainThread.WaitIdle(TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(30));
+            var phone = Phone.Start(new Uri(Environment.GetEnvironmentVariable("IXRANIX_URL") ?? "http://127.0.0.1:5080"));
+            Console.WriteLine(phone.Screen());
+            string line;
+            while (!phone.Closed && (line = Console.ReadLine()) != null)
+            {
+                Console.WriteLine("> " + line);
+                Console.WriteLine(phone.Run(line));
+            }
             return 0;
         }
     }

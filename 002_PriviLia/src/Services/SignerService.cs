@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace PriviLia.Services
 {
-    class SignerService : ISignerService
+    public class SignerService : ISignerService
     {
         TaskCompletionSource<SignResult> SignerTcs;
         const int MAX_PENDINGS = 10;
