@@ -284,7 +284,7 @@ namespace FastAuthSDK
                             var allowAnyCertificate = allowAnyHTTPSCertificate ?? group.Any(l => l.AllowsAnyHTTPSCertificate == true);
                             var ixranixClient = new IxranixClient(group.Key.ToString(), null, allowAnyCertificate, serverPublicKey);
                             await ixranixClient.UpdateFCMTokenAsync(fcmToken, signatures);
-                            UpdateFCMToken(fcmToken, group);
+                            await UpdateFCMToken(fcmToken, group);
 
                             result.AddRange(group.Select(license => new UpdateFCMTokenResult(license, serialNumbers.Contains(license.SerialNumber) ? UpdateFCMTokenStatus.SUCCESS : UpdateFCMTokenStatus.UNKNOWN_ERROR)));
                         }
@@ -386,12 +386,12 @@ namespace FastAuthSDK
             return signatures;
         }
 
-        private void UpdateFCMToken(string fcmToken, IEnumerable<FastAuthLicense> licenses)
+        private async Task UpdateFCMToken(string fcmToken, IEnumerable<FastAuthLicense> licenses)
         {
             foreach (var license in licenses)
             {
                 license.FcmToken = fcmToken;
-                Storage.SaveLicenseAsync(license, replace: true);
+                await Storage.SaveLicenseAsync(license, replace: true);
             }
         }
 

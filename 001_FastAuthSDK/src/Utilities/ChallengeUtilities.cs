@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using FastAuthSDK.Exceptions;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace FastAuthSDK.Utilities
@@ -16,7 +17,7 @@ namespace FastAuthSDK.Utilities
         {
             try
             {
-                JObject json = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(base64Challenge)));
+                JObject json = JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(Convert.FromBase64String(base64Challenge)), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                 IList<string> data = json["data"]?.ToObject<List<string>>() ?? throw new ArgumentException("'data' entry is missing");
                 string signature = json["signature"]?.ToObject<string>() ?? throw new ArgumentException("'signature' entry is missing");
                 return create(data, Convert.FromBase64String(signature));
