@@ -30,6 +30,7 @@ namespace FastAuthSDK.Example
                         var fcmToken = args.ElementAtOrDefault(4);
                         var result = await sdk.RegisterLicensesAsync(args[1], args[2], args[3], fcmToken == null ? null : (senderId) => Task.FromResult(fcmToken));
                         foreach (var license in result.Licenses) Console.WriteLine($"registered {license.Type} {license}");
+                        if (result.Licenses.Count == 0) Console.WriteLine("no licence left to register");
                         foreach (var error in result.AggregateException?.InnerExceptions ?? Enumerable.Empty<Exception>()) Console.WriteLine($"error: {error.Message}");
                         return result.AggregateException == null ? 0 : 1;
                     case "otpauth" when args.Length == 2:
