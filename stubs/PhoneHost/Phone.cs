@@ -71,12 +71,13 @@ namespace PhoneHost
 
         /// <summary>
         /// Waits until the main thread has nothing left to do, no request is on the way and the
-        /// screen shows no activity indicator (the app's own sign that it is working).
+        /// screen shows no activity indicator (the app's own sign that it is working) unless it
+        /// waits for the person to answer an alert.
         /// </summary>
         public void WaitIdle(double seconds = 30)
         {
             var clock = Stopwatch.StartNew();
-            bool Working() => DeviceNetworkHandler.InFlight > 0 || Platform.MainThread.Invoke(() => CurrentPage() is Page page && Visible(page).Any(s => s.Kind == "busy"));
+            bool Working() => DeviceNetworkHandler.InFlight > 0 || Dialogs.Open().Count == 0 && Platform.MainThread.Invoke(() => CurrentPage() is Page page && Visible(page).Any(s => s.Kind == "busy"));
             do
             {
                 Platform.MainThread.WaitIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(seconds));
@@ -157,7 +158,7 @@ namespace PhoneHost
                     yield return new Shown { Element = entry, Kind = "entry " + (entry.Placeholder ?? entry.StyleId), Text = entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text };
                     yield break;
                 case Button button:
-                    yield return new Shown { Element = button, Kind = button.IsEnabled ? "button" : "button (disabled)", Text = button.Text };
+                    yield return new Shown { Element = button, Kind = button.IsEnabled ? "button" : "button (disabled)", Text = string.IsNullOrEmpty(button.Text) ? (button.ImageSource as FileImageSource)?.File : button.Text };
                     yield break;
                 case ImageButton imageButton:
                     yield return new Shown { Element = imageButton, Kind = "button", Text = (imageButton.Source as FileImageSource)?.File ?? imageButton.StyleId };
