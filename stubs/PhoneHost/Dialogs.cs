@@ -27,6 +27,13 @@ namespace PhoneHost
                 Open(sheet.Title, null, sheet.Buttons.Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(b => b != null).ToArray(), sheet.SetResult));
         }
 
+        /// <summary>Stops taking the app's alerts (the phone is put away).</summary>
+        public void Close()
+        {
+            MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
+            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
+        }
+
         public IReadOnlyList<Dialog> Open() { lock (open) return open.ToList(); }
 
         public void Open(string title, string message, string[] buttons, Action<string> answer)

@@ -19,8 +19,10 @@ using ZXing.Net.Mobile.Forms;
 
 namespace PhoneHost
 {
-    public class Phone : IPlatformInitializer
+    public class Phone : IPlatformInitializer, IDisposable
     {
+        Func<bool, System.Net.Http.HttpClientHandler> network;
+
         public App App { get; private set; }
         public Dialogs Dialogs { get; } = new Dialogs();
         public CloseApp CloseApp { get; } = new CloseApp();
@@ -34,8 +36,8 @@ namespace PhoneHost
         public static Phone Start(Uri server)
         {
             Platform.Init();
+            var phone = new Phone { network = HttpMessageHandlerFactory.HttpMessageHandlerCtor };
             HttpMessageHandlerFactory.HttpMessageHandlerCtor = allowAnyHTTPSCertificate => new DeviceNetworkHandler(server);
-            var phone = new Phone();
             Platform.Services.Quit = phone.CloseApp.Exit;
             Plugin.Permissions.Permissions.Ask = permission =>
             {
@@ -48,6 +50,22 @@ namespace PhoneHost
             Platform.MainThread.Invoke(() => phone.App.SendStart());
             phone.WaitIdle();
             return phone;
+        }
+
+        /// <summary>
+        /// The phone is put away, as when the OS ends the app: the app goes to the background and its
+        /// alerts are no longer shown; the network is given back as it was before the phone
+        /// started, and the device's clipboard and permissions are cleared.
+        /// </summary>
+        public void Dispose()
+        {
+            if (!Closed) CloseApp.Exit();
+            if (App != null) Platform.MainThread.Invoke(() => App.SendSleep());
+            Dialogs.Close();
+            HttpMessageHandlerFactory.HttpMessageHandlerCtor = network;
+            Plugin.Permissions.Permissions.Ask = null;
+            lock (Plugin.Permissions.Permissions.Status) Plugin.Permissions.Permissions.Status.Clear();
+            Plugin.Clipboard.Clipboard.Text = null;
         }
 
         public void RegisterTypes(IContainerRegistry container)
@@ -70,14 +88,14 @@ namespace PhoneHost
         }
 
         /// <summary>
-        /// Waits until the main thread has nothing left to do, no request is on the way and the
-        /// screen shows no activity indicator (the app's own sign that it is working) unless it
-        /// waits for the person to answer an alert.
+        /// Waits until the main thread has nothing left to do, no request is on the way, no
+        /// background work waits for a thread, and the screen shows no activity indicator (the
+        /// app's own sign that it is working) unless it waits for the person to answer an alert.
         /// </summary>
         public void WaitIdle(double seconds = 30)
         {
             var clock = Stopwatch.StartNew();
-            bool Working() => DeviceNetworkHandler.InFlight > 0 || Dialogs.Open().Count == 0 && Platform.MainThread.Invoke(() => CurrentPage() is Page page && Visible(page).Any(s => s.Kind == "busy"));
+            bool Working() => DeviceNetworkHandler.InFlight > 0 || ThreadPool.PendingWorkItemCount > 0 || Dialogs.Open().Count == 0 && Platform.MainThread.Invoke(() => CurrentPage() is Page page && Visible(page).Any(s => s.Kind == "busy"));
             do
             {
                 Platform.MainThread.WaitIdle(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(seconds));

@@ -65,7 +65,9 @@ namespace ZXing.Net.Mobile.Forms
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                     pixels[y * width + x] = modules[x / scale, y / scale] ? (byte)0 : (byte)255;
-            var hints = new Dictionary<DecodeHintType, object> { { DecodeHintType.CHARACTER_SET, "UTF-8" } };
+            // The image is the code alone, drawn rather than photographed: the finder-pattern search
+            // meant for photos misses about one code in fifty here, so the decoder reads it as pure.
+            var hints = new Dictionary<DecodeHintType, object> { { DecodeHintType.CHARACTER_SET, "UTF-8" }, { DecodeHintType.PURE_BARCODE, true } };
             if (Options.TryHarder == true) hints[DecodeHintType.TRY_HARDER] = true;
             if (Options.PossibleFormats.Count > 0) hints[DecodeHintType.POSSIBLE_FORMATS] = Options.PossibleFormats;
             var image = new BinaryBitmap(new HybridBinarizer(new RGBLuminanceSource(pixels, width, height, RGBLuminanceSource.BitmapFormat.Gray8)));
