@@ -1,0 +1,262 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using OtpNet;
+using PhoneHost;
+using PriviLia.Helpers;
+using Xunit;
+
+namespace Tests.Host
+{
+    /// <summary>The app's jobs, typed on the phone stand-in as a person would, against the server stand-in.</summary>
+    [Collection("device storage")]
+    public class PhoneJobsTests : IAsyncLifetime
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "essentials-" + Guid.NewGuid());
+        readonly HttpClient admin = new HttpClient();
+        WebApplication server;
+        string url;
+        Phone phone;
+
+        public Task InitializeAsync()
+        {
+            Environment.SetEnvironmentVariable("ESSENTIALS_DATA", folder);
+            // The app keeps its licence lists in memory for the life of its process; a new phone starts with none.
+            Settings.Reset();
+            server = IxranixServer.Server.Start("http://127.0.0.1:0");
+            url = server.Urls.First();
+            admin.BaseAddress = new Uri(url);
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync()
+        {
+            phone?.Dispose();
+            await server.DisposeAsync();
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+
+        async Task<JsonElement> Admin(string path, object body = null)
+        {
+            var response = body == null ? await admin.GetAsync(path) : await admin.PostAsJsonAsync(path, body);
+            response.EnsureSuccessStatusCode();
+            return await response.Content.ReadFromJsonAsync<JsonElement>();
+        }
+
+        async Task<string> NewUser(string username) =>
+            (await Admin("/stub/users", new { username, password = "pw-" + username })).GetProperty("registration_link").GetString();
+
+        async Task<(int Id, string Challenge)> NewRequest(string username, string purpose, string title = "Title", string body = "Body")
+        {
+            var reply = await Admin("/stub/requests", new { username, purpose, title, body });
+            return (reply.GetProperty("id").GetInt32(), reply.GetProperty("challenge").GetString());
+        }
+
+        async Task<string> State(int id) =>
+            (await Admin("/stub/requests")).EnumerateArray().Single(r => r.GetProperty("id").GetInt32() == id).GetProperty("state").GetString();
+
+        async Task<string[]> Licences(string username) =>
+            (await Admin("/stub/users/" + username)).GetProperty("licences").EnumerateArray().Select(l => l.GetProperty("state").GetString()).ToArray();
+
+        string Run(params string[] lines)
+        {
+            string screen = null;
+            foreach (var line in lines) screen = phone.Run(line);
+            return screen;
+        }
+
+        string LogIn()
+        {
+            phone = Phone.Start(new Uri(url));
+            Assert.Contains("-- alert: Screen lock:", phone.Screen());
+            return phone.Run("answer Unlock");
+        }
+
+        /// <summary>A logged-in phone holding the licences of a new user, registered from the QR code.</summary>
+        async Task<string> Registered(string username)
+        {
+            var link = await NewUser(username);
+            LogIn();
+            return Run("answer Allow", "scan " + link, "answer OK");
+        }
+
+        [Fact]
+        public void RefusingTheScreenLockClosesTheApp()
+        {
+            phone = Phone.Start(new Uri(url));
+            Assert.StartsWith("== Codes", phone.Screen());
+            Assert.Contains("(the app has closed)", phone.Run("answer Cancel"));
+            Assert.True(phone.Closed);
+        }
+
+        [Fact]
+        public async Task RegisteringFromTheQrCodeAndFromAnAppLinkShowsTheCodes()
+        {
+            var link = await NewUser("bob");
+            Assert.Contains("[Allow] [Deny]", LogIn());
+            Assert.StartsWith("== Register", phone.Run("answer Allow"));
+            Assert.Contains("-- alert: Success:", phone.Run("scan " + link));
+            Assert.Matches(@"row: \d{3} \d{3} \| Ixranix", Run("answer OK", "wait 1.5"));
+            Assert.All(await Licences("bob"), state => Assert.Equal("confirmed", state));
+
+            await NewUser("carol");
+            Assert.Contains("-- alert: Success:", phone.Run("link https://app.example/reg/?session=carol&code=pw-carol"));
+            Assert.Equal(2, Regex.Matches(Run("answer OK", "wait 1.5"), @"row: \d{3} \d{3} \| Ixranix").Count);
+            Assert.All(await Licences("carol"), state => Assert.Equal("confirmed", state));
+
+            Assert.Contains("-- alert: Error: This link cannot be opened by the app.", phone.Run("link https://app.example/other/thing"));
+        }
+
+        [Fact]
+        public async Task AnOtpauthCodeShowsTheLiveCodeAndTappingItCopiesIt()
+        {
+            await Registered("bob");
+            Assert.StartsWith("== QR login", phone.Run("tap scanqr.png"));
+            const string secret = "JBSWY3DPEHPK3PXP";
+            Assert.Contains("-- alert: Success:", phone.Run($"scan otpauth://totp/TOTP-X1?secret={secret}&issuer=Acme"));
+            var totp = new Totp(Base32Encoding.ToBytes(secret));
+            var before = totp.ComputeTotp();
+            var row = Regex.Match(Run("answer OK", "wait 1.5"), @"row: (\d{3}) (\d{3}) \| Acme");
+            var shown = row.Groups[1].Value + row.Groups[2].Value;
+            Assert.Contains(shown, new[] { before, totp.ComputeTotp() });
+            Assert.Matches(@"clipboard: \d{6}\n", phone.Run("tap Acme"));
+            Assert.Contains(Plugin.Clipboard.Clipboard.Text, new[] { shown, totp.ComputeTotp() });
+        }
+
+        [Fact]
+        public async Task ThePeriodicCheckShowsPendingsOnlyInTheForeground()
+        {
+            await Registered("bob");
+            var login = await NewRequest("bob", "AUTHENTICATION", "Log in to the shop", "From Zurich");
+            var screen = Run("wait 11");
+            Assert.StartsWith("== SignaturePage", screen);
+            Assert.Contains("label: Log in to the shop\nlabel: From Zurich\nbutton: Accept\nbutton: Deny", screen);
+            Assert.Contains("toast: Login accepted", phone.Run("tap Accept"));
+            Assert.Equal("accepted", await State(login.Id));
+
+            phone.Run("sleep");
+            var transaction = await NewRequest("bob", "TRANSACTION_SIGNATURE", "Pay", "100 CHF to Acme");
+            Assert.StartsWith("== Codes", phone.Run("wait 11"));
+            Assert.Contains("label: Pay\nlabel: 100 CHF to Acme\nbutton: Sign\nbutton: Reject", phone.Run("resume"));
+            Assert.Contains("toast: Transaction denied", phone.Run("tap Reject"));
+            Assert.Equal("denied", await State(transaction.Id));
+        }
+
+        [Fact]
+        public async Task APushShowsThePendingAtOnce()
+        {
+            await Registered("bob");
+            var transaction = await NewRequest("bob", "TRANSACTION_SIGNATURE", "Pay", "5 CHF");
+            Assert.Contains("button: Sign\nbutton: Reject", phone.Run("push NotificationReceived"));
+            Assert.Contains("toast: Transaction accepted", phone.Run("tap Sign"));
+            Assert.Equal("accepted", await State(transaction.Id));
+
+            var login = await NewRequest("bob", "AUTHENTICATION");
+            Assert.Contains("button: Accept\nbutton: Deny", phone.Run("push NotificationReceived"));
+            Assert.Contains("toast: Login denied", phone.Run("tap Deny"));
+            Assert.Equal("denied", await State(login.Id));
+        }
+
+        [Fact]
+        public async Task AScannedChallengeAndAnAuthenticationLinkAreAnswered()
+        {
+            await Registered("bob");
+            phone.Run("tap scanqr.png");
+            var scanned = await NewRequest("bob", "AUTHENTICATION");
+            Assert.Matches("== SignaturePage\n(.+\n)*label: Login request\n", phone.Run("scan " + scanned.Challenge));
+            Assert.Contains("-- alert: ", phone.Run("tap Deny"));
+            Assert.Equal("denied", await State(scanned.Id));
+
+            phone.Run("answer OK");
+            var linked = await NewRequest("bob", "AUTHENTICATION");
+            Assert.StartsWith("== SignaturePage", phone.Run($"link https://app.example/authenticate/?challenge={Uri.EscapeDataString(linked.Challenge)}&deeplink-source-app=shop"));
+            phone.Run("tap Accept");
+            Assert.Equal("accepted", await State(linked.Id));
+        }
+
+        [Fact]
+        public async Task TheAppAnswersNoScannedTextItCannotSign()
+        {
+            await Registered("bob");
+            await NewUser("mallory");
+            var foreign = await NewRequest("mallory", "AUTHENTICATION");
+            phone.Run("tap scanqr.png");
+            phone.Run("scan " + foreign.Challenge);
+            Assert.Contains("-- alert: Error:", phone.Run("tap Accept"));
+            Assert.Equal("pending", await State(foreign.Id));
+
+            phone.Run("answer OK");
+            phone.Run("tap scanqr.png");
+            Assert.Contains("-- alert: Error: This QR code is not valid", phone.Run("scan no-code-of-ours"));
+        }
+
+        [Fact]
+        public async Task GeneralNotificationsAreSignedFromTheToolbarAndRejectedFromAPush()
+        {
+            await Registered("bob");
+            var first = await NewRequest("bob", "NOTIFICATION", "Newsletter", "Subscribe?");
+            Assert.Contains("toolbar: Notifications (1)", phone.Run("push GeneralNotificationReceived"));
+            Assert.Contains("label: Newsletter\nlabel: Subscribe?", phone.Run("tap Notifications (1)"));
+            phone.Run("tap Accept");
+            Assert.Equal("accepted", await State(first.Id));
+
+            var second = await NewRequest("bob", "NOTIFICATION", "Terms", "New terms");
+            Assert.Contains("label: Terms\nlabel: New terms", Run("back", "push GeneralNotificationOpened challenge=" + second.Challenge));
+            phone.Run("tap Reject");
+            Assert.Equal("denied", await State(second.Id));
+        }
+
+        [Fact]
+        public async Task SettingsShowFaqAboutAndRegisteredInstancesThatCanBeResetAndDeleted()
+        {
+            await Registered("bob");
+            var menu = phone.Run("tap ic_menu");
+            Assert.Contains("button: FAQ\nbutton: About\nbutton: Registered instances", menu);
+            var faq = phone.Run("tap FAQ");
+            var question = Regex.Match(faq, @"row: ([^|\n]+)").Groups[1].Value.Trim();
+            Assert.Matches($"label: {Regex.Escape(question)}\nlabel: .+", phone.Run("tap " + question));
+            Assert.Matches(@"label: Name\nlabel: Version\nlabel: .+\nlabel: \d+(\.\d+)+\n", Run("back", "back", "tap About"));
+
+            Assert.Contains("row: Fast:Auth:Mobile:Asymmetric | bob (FA000001)", Run("back", "tap Registered instances"));
+            var token = (await Admin("/stub/users/bob")).GetProperty("licences")[0].GetProperty("fcm_token").ToString();
+            Assert.Contains("[Accept]", phone.Run("menu bob (FA000001) Reset registration token"));
+            Assert.Contains("toast: The push notification token was updated.", phone.Run("answer Accept"));
+            var newToken = (await Admin("/stub/users/bob")).GetProperty("licences")[0].GetProperty("fcm_token").GetString();
+            Assert.False(string.IsNullOrEmpty(newToken));
+            Assert.NotEqual(token, newToken);
+
+            Assert.Contains("[Delete]", phone.Run("menu Ixranix (TOTP000002) Delete"));
+            Assert.DoesNotContain("TOTP000002", phone.Run("answer Delete"));
+            Assert.DoesNotContain("| Ixranix", Run("back", "back", "wait 1.5"));
+        }
+
+        [Fact]
+        public async Task AnIdleSessionAsksForTheScreenLockAgain()
+        {
+            await Registered("bob");
+            Assert.DoesNotContain("Screen lock", phone.Run("wait 2"));
+            typeof(Utilities).GetField("LastActivity", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, DateTime.UtcNow.AddSeconds(-Settings.SESSION_TIMEOUT - 1));
+            Assert.Contains("-- alert: Screen lock:", phone.Run("wait 2"));
+            Assert.DoesNotContain("Screen lock", phone.Run("answer Unlock"));
+        }
+
+        [Fact]
+        public async Task RegisteringWhileTheServerIsDownTellsTheUser()
+        {
+            var link = await NewUser("bob");
+            LogIn();
+            phone.Run("answer Allow");
+            await server.StopAsync();
+            Assert.Matches("-- alert: Error: Could not (connect|reach the server)", phone.Run("scan " + link));
+            Assert.False(phone.Closed);
+        }
+    }
+}
