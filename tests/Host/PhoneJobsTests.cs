@@ -17,47 +17,25 @@ namespace Tests.Host
 {
     /// <summary>The app's jobs, typed on the phone stand-in as a person would, against the server stand-in.</summary>
     [Collection("device storage")]
-    public class PhoneJobsTests : IAsyncLifetime
+    public class PhoneJobsTests : ServerStandInTest
     {
-        readonly string folder = Path.Combine(Path.GetTempPath(), "essentials-" + Guid.NewGuid());
-        readonly HttpClient admin = new HttpClient();
-        WebApplication server;
-        string url;
         Phone phone;
 
-        public Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            Environment.SetEnvironmentVariable("ESSENTIALS_DATA", folder);
+            await base.InitializeAsync();
             // The app keeps its licence lists in memory for the life of its process; a new phone starts with none.
             Settings.Reset();
-            server = IxranixServer.Server.Start("http://127.0.0.1:0");
-            url = server.Urls.First();
-            admin.BaseAddress = new Uri(url);
-            return Task.CompletedTask;
         }
 
-        public async Task DisposeAsync()
+        public override async Task DisposeAsync()
         {
             phone?.Dispose();
-            await server.DisposeAsync();
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-        }
-
-        async Task<JsonElement> Admin(string path, object body = null)
-        {
-            var response = body == null ? await admin.GetAsync(path) : await admin.PostAsJsonAsync(path, body);
-            response.EnsureSuccessStatusCode();
-            return await response.Content.ReadFromJsonAsync<JsonElement>();
+            await base.DisposeAsync();
         }
 
         async Task<string> NewUser(string username) =>
             (await Admin("/stub/users", new { username, password = "pw-" + username })).GetProperty("registration_link").GetString();
-
-        async Task<(int Id, string Challenge)> NewRequest(string username, string purpose, string title = "Title", string body = "Body")
-        {
-            var reply = await Admin("/stub/requests", new { username, purpose, title, body });
-            return (reply.GetProperty("id").GetInt32(), reply.GetProperty("challenge").GetString());
-        }
 
         async Task<string> State(int id) =>
             (await Admin("/stub/requests")).EnumerateArray().Single(r => r.GetProperty("id").GetInt32() == id).GetProperty("state").GetString();

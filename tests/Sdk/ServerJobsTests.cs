@@ -18,37 +18,9 @@ namespace Tests.Sdk
 {
     /// <summary>The SDK jobs against the server stand-in, started in process on a free loopback port.</summary>
     [Collection("device storage")]
-    public class ServerJobsTests : IAsyncLifetime
+    public class ServerJobsTests : ServerStandInTest
     {
-        readonly string folder = Path.Combine(Path.GetTempPath(), "essentials-" + Guid.NewGuid());
-        readonly HttpClient admin = new HttpClient();
-        WebApplication server;
-        string url;
-
         static IFastAuthSDK Sdk => CrossFastAuthSDK.Current;
-
-        public Task InitializeAsync()
-        {
-            Environment.SetEnvironmentVariable("ESSENTIALS_DATA", folder);
-            server = IxranixServer.Server.Start("http://127.0.0.1:0");
-            url = server.Urls.First();
-            admin.BaseAddress = new Uri(url);
-            return Task.CompletedTask;
-        }
-
-        public async Task DisposeAsync()
-        {
-            await server.DisposeAsync();
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-        }
-
-        async Task<JsonElement> Admin(string path, object body = null, HttpClient client = null)
-        {
-            client ??= admin;
-            var response = body == null ? await client.GetAsync(path) : await client.PostAsJsonAsync(path, body);
-            response.EnsureSuccessStatusCode();
-            return await response.Content.ReadFromJsonAsync<JsonElement>();
-        }
 
         Task<JsonElement> NewUser(string username, int fastAuth = 1, int totp = 0) =>
             Admin("/stub/users", new { username, password = "pw-" + username, fast_auth = fastAuth, totp });
@@ -57,12 +29,6 @@ namespace Tests.Sdk
         {
             await NewUser(username, fastAuth);
             Assert.Null((await Sdk.RegisterLicensesAsync(url, username, "pw-" + username)).AggregateException);
-        }
-
-        async Task<(int Id, string Challenge)> NewRequest(string username, string purpose)
-        {
-            var reply = await Admin("/stub/requests", new { username, purpose, title = "Title", body = "Body of " + purpose });
-            return (reply.GetProperty("id").GetInt32(), reply.GetProperty("challenge").GetString());
         }
 
         // The server records an answer only once every signature and checksum verified.
