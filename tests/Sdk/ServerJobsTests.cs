@@ -4,12 +4,16 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Net;
+using System.Net.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using FastAuthSDK;
 using FastAuthSDK.Exceptions;
+using FastAuthSDK.HTTPClients;
 using FastAuthSDK.Models;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -166,6 +170,32 @@ namespace Tests.Sdk
             Assert.Equal("accepted by FA000001", await Answer(first.Id));
             Assert.Equal("denied by FA000001", await Answer(second.Id));
             Assert.Empty(await Sdk.GetNotificationsAsync(error => throw error.Error));
+        }
+
+        [Fact]
+        public async Task AServerWithoutNotificationsSaysSo()
+        {
+            await using var oldServer = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            await oldServer.StartAsync();
+
+            await Assert.ThrowsAsync<APINotSupportedException>(() => new IxranixClient(oldServer.Urls.First()).GetNotificationsAsync("token", 1, 100));
+        }
+
+        [Fact]
+        public void AnyCertificateIsAcceptedOnlyForAPinnedKeyAndOnlyByTheClientsOwnHandler()
+        {
+            HttpClientHandler handler = null;
+            var network = HttpMessageHandlerFactory.HttpMessageHandlerCtor;
+            HttpMessageHandlerFactory.HttpMessageHandlerCtor = allowAnyHTTPSCertificate => handler = new HttpClientHandler();
+            try { new IxranixClient("https://127.0.0.1/", null, true, null); }
+            finally { HttpMessageHandlerFactory.HttpMessageHandlerCtor = network; }
+            using var key = RSA.Create(2048);
+            using var selfSigned = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+
+            Assert.False(handler.ServerCertificateCustomValidationCallback(null, selfSigned, null, SslPolicyErrors.RemoteCertificateChainErrors));
+#pragma warning disable SYSLIB0014
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+#pragma warning restore SYSLIB0014
         }
 
         [Fact]

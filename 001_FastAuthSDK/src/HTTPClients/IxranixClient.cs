@@ -152,7 +152,7 @@ namespace FastAuthSDK.HTTPClients
                   return String.Equals(testingZone, ServerPublicKey, StringComparison.OrdinalIgnoreCase);
               };
 
-            HttpClientHandler httpClientHandler = HttpMessageHandlerFactory.HttpMessageHandlerCtor(allowAnyHTTPSCertificate);
+            HttpClientHandler httpClientHandler = HttpMessageHandlerFactory.HttpMessageHandlerCtor(AllowsAnyHTTPSCertificate);
             if (httpClientHandler != null)
             {
                 HttpClient = new IxranixHttpClient(httpClientHandler);
@@ -164,31 +164,33 @@ namespace FastAuthSDK.HTTPClients
             }
 
 
-            if (allowAnyHTTPSCertificate)
+            if (AllowsAnyHTTPSCertificate)
             {
-                ServicePointManager.ServerCertificateValidationCallback += (client, cert, chain, sslPolicyErrors) =>
-                {
-                    return PinnedKeyValidationCallback(client, cert, chain, sslPolicyErrors);
-                };
-
-                // Setup the own platform certificate validation, if any
+                // Setup the own platform certificate validation, if any, else the process-wide one
                 try
                 {
                     httpClientHandler.ServerCertificateCustomValidationCallback += PinnedKeyValidationCallback;
 
                 }
-                catch (NotImplementedException) { }
+                catch (NotImplementedException)
+                {
+                    ServicePointManager.ServerCertificateValidationCallback += (client, cert, chain, sslPolicyErrors) =>
+                    {
+                        return PinnedKeyValidationCallback(client, cert, chain, sslPolicyErrors);
+                    };
+                }
             }
             else
             {
-                ServicePointManager.ServerCertificateValidationCallback += originalCallback;
-
-                // Setup the own platform certificate validation, if any
+                // Setup the own platform certificate validation, if any, else the process-wide one
                 try
                 {
                     httpClientHandler.ServerCertificateCustomValidationCallback += CustomValidationCallback;
                 }
-                catch (NotImplementedException) { }
+                catch (NotImplementedException)
+                {
+                    ServicePointManager.ServerCertificateValidationCallback += originalCallback;
+                }
             }
 
             HttpClient.BaseAddress = ServerUrl;
@@ -363,6 +365,10 @@ namespace FastAuthSDK.HTTPClients
                     throw new APINotSupportedException(GET_NOTIFICATIONS_URI.Substring(0, GET_NOTIFICATIONS_URI.IndexOf("?")), "General notifications is not supported.", response);
                 }
             }
+            catch (APINotSupportedException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 throw new IxranixException(
@@ -495,11 +501,10 @@ namespace FastAuthSDK.HTTPClients
                             "application/json"));
 
             serverResponse = await response.Content.ReadAsStringAsync();
-            IDictionary<string, string> confirmationResponse = JsonConvert.DeserializeObject<IDictionary<string, string>>(serverResponse);
 
             if (response.IsSuccessStatusCode)
             {
-                return new FastAuthRegistrationConfirmationResponse(DictionaryUtilities.GetValue(confirmationResponse, "access_token"));
+                return new FastAuthRegistrationConfirmationResponse(DictionaryUtilities.GetValue(JsonConvert.DeserializeObject<IDictionary<string, string>>(serverResponse), "access_token"));
             }
             else if (response.StatusCode.Equals(HttpStatusCode.Forbidden))
             {
@@ -516,7 +521,7 @@ namespace FastAuthSDK.HTTPClients
                 throw new RegistrationConfirmationException(
                     String.Format("Fail to confirm registration: {0}", serverResponse), response)
                 {
-                    Code = DictionaryUtilities.GetValue(confirmationResponse, "code")
+                    Code = DictionaryUtilities.GetValue(JsonConvert.DeserializeObject<IDictionary<string, string>>(serverResponse), "code")
                 };
             }
             else
@@ -654,7 +659,6 @@ namespace FastAuthSDK.HTTPClients
                                 new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json"));
 
                 serverResponse = await response.Content.ReadAsStringAsync();
-                IDictionary<string, string> responseBody = JsonConvert.DeserializeObject<IDictionary<string, string>>(serverResponse);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -675,7 +679,7 @@ namespace FastAuthSDK.HTTPClients
                     throw new RegistrationConfirmationException(
                         String.Format("Fail to confirm registration: {0}", serverResponse), response)
                     {
-                        Code = DictionaryUtilities.GetValue(responseBody, "code", null)
+                        Code = DictionaryUtilities.GetValue(JsonConvert.DeserializeObject<IDictionary<string, string>>(serverResponse), "code", null)
                     };
                 }
             }
@@ -771,7 +775,7 @@ namespace FastAuthSDK.HTTPClients
             }
             else
             {
-                throw new IxranixException(String.Format("Fail to read registration data: {0}", response));
+                throw new IxranixException(String.Format("Fail to read registration data: {0}", serverResponse), response);
             }
         }
 
@@ -924,7 +928,7 @@ namespace FastAuthSDK.HTTPClients
                 }
                 catch (JsonException)
                 {
-                    throw new UnauthorizedException(String.Format("Fail to sign / deny transaction: {0}", response.Content), response);
+                    throw new UnauthorizedException(String.Format("Fail to sign / deny transaction: {0}", serverResponse), response);
                 }
             }
             else
