@@ -51,6 +51,16 @@ namespace Tests.Sdk
         }
 
         [Fact]
+        public async Task ALicenseSavedWithoutServerKeyComesBack()
+        {
+            var saved = FastAuth("FA-1");
+            saved.ServerPublicKey = null;
+            await storage.SaveLicenseAsync(saved);
+
+            Assert.Null(Assert.IsType<FastAuthLicense>(await storage.GetLicenseAsync("FA-1")).ServerPublicKey);
+        }
+
+        [Fact]
         public async Task ReplaceOnlyWhenAsked()
         {
             await storage.SaveLicenseAsync(Totp("TOTP-1"));

@@ -15,6 +15,10 @@ namespace FastAuthSDK.Json
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
             var pemObject = new PemReader(new StringReader(reader.Value.ToString())).ReadObject();
             if (pemObject is AsymmetricCipherKeyPair pair)
             {

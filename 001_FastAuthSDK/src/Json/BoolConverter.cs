@@ -12,7 +12,7 @@ namespace FastAuthSDK.Json
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            if (reader.Value == null || reader.Value.ToString().ToLower().Equals("false"))
+            if (reader.Value == null || reader.Value.ToString().ToLower().Equals("false") || reader.Value.ToString().Equals("0"))
                 return false;
             return true;
         }
