@@ -286,7 +286,7 @@ namespace FastAuthSDK
                             await ixranixClient.UpdateFCMTokenAsync(fcmToken, signatures);
                             await UpdateFCMToken(fcmToken, group);
 
-                            result.AddRange(group.Select(license => new UpdateFCMTokenResult(license, serialNumbers.Contains(license.SerialNumber) ? UpdateFCMTokenStatus.SUCCESS : UpdateFCMTokenStatus.UNKNOWN_ERROR)));
+                            result.AddRange(group.Select(license => new UpdateFCMTokenResult(license, serialNumbers.Contains(license.SerialNumber) ? UpdateFCMTokenStatus.SUCCESS : UpdateFCMTokenStatus.NOTHING_TO_UPDATE)));
                         }
                     }
                 }

@@ -18,7 +18,7 @@ namespace FastAuthSDK.Models
         public string Issuer { get; set; }
         public string Code => string.IsNullOrEmpty(Key) ? null : TOTPUtilities.GenerateTOTPFromBase32(Key, DateTime.UtcNow);
 
-        public string FormattedCode => !string.IsNullOrEmpty(Code) ? $"{Code.Substring(0, 3)} {Code.Substring(3, 3)}" : null;
+        public string FormattedCode => Code is string code && code.Length > 0 ? $"{code.Substring(0, 3)} {code.Substring(3, 3)}" : null;
 
         [Obsolete("Expiration is deprecated, use SecondsLeft")]
         public int Expiration => STEP - Seconds;

@@ -2,6 +2,6 @@ namespace FastAuthSDK.Models
 {
     public enum UpdateFCMTokenStatus
     {
-        SUCCESS, NOTHING_TO_UPDATE, ERROR, UNKNOWN_ERROR
+        SUCCESS, NOTHING_TO_UPDATE, ERROR
     }
 }
