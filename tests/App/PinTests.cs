@@ -11,6 +11,7 @@ using PriviLia;
 using PriviLia.Helpers;
 using PriviLia.Services;
 using PriviLia.ViewModels;
+using Xamarin.Essentials;
 using Xunit;
 
 namespace Tests.App
@@ -79,6 +80,14 @@ namespace Tests.App
         }
 
         readonly Recorder recorder = new Recorder();
+
+        /// <summary>The device's screen lock, answered as the test says.</summary>
+        class ScreenLock : IPasswordAuth
+        {
+            public Func<Task<bool>> Answer = () => Task.FromResult(true);
+            public Task<bool> Authneticate() => Answer();
+            public bool GetAviability() => true;
+        }
 
         static PinTests() => Platform.Init();
 
@@ -172,6 +181,46 @@ namespace Tests.App
             // The lock outlives the page.
             Assert.Equal(Text("ERROR_EXCEEDED_MAXIMUM_ATTEMPTS"), Open("Auth").Title);
             Assert.Equal(new[] { "pin Locked", "pin Locked" }, recorder.Events);
+        }
+
+        [Fact]
+        public async Task AScreenLockThatFailsEndsTheLogin()
+        {
+            var login = new LoginService(new ScreenLock { Answer = () => throw new InvalidOperationException("no screen lock") }, null);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(login.LoginAsync);
+            Assert.False(login.LoginInProgress);
+        }
+
+        [Fact]
+        public async Task ALoggedInUserWhoClosesThePinPageIsLoggedOut()
+        {
+            var login = new LoginService(new ScreenLock(), null) { NavigationService = recorder };
+            Assert.Equal(LoginMethod.Native, await login.LoginAsync());
+
+            // Too many wrong PINs have locked the app, so the next login asks for the PIN.
+            Preferences.Set("APPLICATION_LOCKED", true);
+            var again = login.LoginAsync();
+            Assert.Equal(new[] { "navigate PINCodePage" }, recorder.Events);
+            login.OnCustomPinAuthenticationAsync(CustomPinAuthenticationResult.NotAuthenticated);
+
+            Assert.Equal(LoginMethod.None, await again);
+            Assert.False(login.IsLoggedIn);
+        }
+
+        [Fact]
+        public async Task TheLoginMethodCanBeReadWhileANewLoginRuns()
+        {
+            var screenLock = new ScreenLock();
+            var login = new LoginService(screenLock, null);
+            await login.LoginAsync();
+            var answer = new TaskCompletionSource<bool>();
+            screenLock.Answer = () => answer.Task;
+            var again = login.LoginAsync();
+
+            Assert.Equal(LoginMethod.None, await Task.Run(() => login.CurrentLoginMethod).WaitAsync(TimeSpan.FromSeconds(5)));
+            answer.SetResult(true);
+            Assert.Equal(LoginMethod.Native, await again);
         }
     }
 }

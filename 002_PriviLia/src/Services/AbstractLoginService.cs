@@ -33,11 +33,11 @@ namespace PriviLia.Services
         {
             get
             {
-                if (!IsLoggedIn)
+                if (!IsLoggedIn || LoginInProgress)
                     return LoginMethod.None;
 
-                // Reads the result of the last LoginAsync and relies on a login having already
-                // run.
+                // Reads the result of the last LoginAsync, which has completed; while a new one
+                // runs the method is not known yet and None is returned.
                 return LoginTcs.Task.Result;
             }
         }
@@ -52,33 +52,41 @@ namespace PriviLia.Services
 
             LoginTcs = new TaskCompletionSource<LoginMethod>();
             LoginMethod result = LoginMethod.None;
-            // The PIN page is used when the app is locked, or when the last login used the app PIN
-            // and IsCustomPinEnabledAsync returns false. Otherwise the subclass's standard login
-            // runs.
-            if(IsLocked || (LoginMethod.ApplicationPin.Equals(LastLoginMethod) && !IsCustomPinEnabledAsync()))
+            try
             {
-                if ((await CustomPINAuthenticationAsync()).Equals(CustomPinAuthenticationResult.Authenticated))
+                // The PIN page is used when the app is locked, or when the last login used the app PIN
+                // and IsCustomPinEnabledAsync returns false. Otherwise the subclass's standard login
+                // runs.
+                if(IsLocked || (LoginMethod.ApplicationPin.Equals(LastLoginMethod) && !IsCustomPinEnabledAsync()))
                 {
-                    result = LoginMethod.ApplicationPin;
-                    IsLoggedIn = true;
-                    // After a PIN login the remembered method is cleared, so the next login goes
-                    // to the standard flow unless the app is locked.
-                    LastLoginMethod = LoginMethod.None;
+                    if ((await CustomPINAuthenticationAsync()).Equals(CustomPinAuthenticationResult.Authenticated))
+                    {
+                        result = LoginMethod.ApplicationPin;
+                        IsLoggedIn = true;
+                        // After a PIN login the remembered method is cleared, so the next login goes
+                        // to the standard flow unless the app is locked.
+                        LastLoginMethod = LoginMethod.None;
+                    }
+                }
+                else
+                {
+                    result = await StandardLoginAsync();
+                    // A result of None means the standard login failed, and the last method is then
+                    // left unchanged.
+                    IsLoggedIn = !result.Equals(LoginMethod.None);
+                    if (IsLoggedIn)
+                    {
+                        LastLoginMethod = result;
+                    }
                 }
             }
-            else
+            finally
             {
-                result = await StandardLoginAsync();
-                // A result of None means the standard login failed, and the last method is then
-                // left unchanged.
+                // A failed, cancelled or thrown login leaves the user logged out, and the callers
+                // sharing it get None.
                 IsLoggedIn = !result.Equals(LoginMethod.None);
-                if (IsLoggedIn)
-                {
-                    LastLoginMethod = result;
-                }
+                LoginTcs.TrySetResult(result);
             }
-
-            LoginTcs.TrySetResult(result);
             return result;
         }
 
