@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -97,6 +98,41 @@ namespace Tests.App
             Assert.Equal((original.ServerUrl, original.ServerPublicKey, original.AccessToken), (copied.ServerUrl, copied.ServerPublicKey, copied.AccessToken));
             Assert.Equal(original.SignAuthentication(Data), copied.SignAuthentication(Data));
             Assert.Equal(original.SignTransaction(Data), copied.SignTransaction(Data));
+        }
+
+        class Firebase : PriviLia.Services.IFirebaseServiceId
+        {
+            public readonly List<string> Deleted = new List<string>();
+            public Task<string> GetTokenAsync(string authEntity, string scope) => throw new NotSupportedException();
+            public void DeleteToken(string authEntity, string scope) => Deleted.Add(authEntity);
+        }
+
+        [Fact]
+        public void RemovingALicenceDeletesItsFcmTokenOnlyWhenNoOtherLicenceUsesIt()
+        {
+            var firebase = new Firebase();
+            foreach (var serial in new[] { "FA-1", "FA-2" })
+            {
+                var licence = Utilities.Migrate(SdkFastAuth(serial));
+                licence.FcmToken = "shared";
+                Settings.RegisterLicense(licence);
+            }
+
+            Settings.RemoveToken(firebase, "FA-1", true, Settings.Tokens()[0]);
+            Assert.Empty(firebase.Deleted);
+            Settings.RemoveToken(firebase, "FA-2", true, Settings.Tokens()[0]);
+            Assert.Equal(new[] { "sender" }, firebase.Deleted);
+        }
+
+        [Fact]
+        public void AnFcmTokenReachesALicenceThatHadNone()
+        {
+            var licence = Utilities.Migrate(SdkFastAuth("FA-1"));
+            licence.FcmToken = null;
+            Settings.RegisterLicense(licence);
+
+            Settings.UpdateFCMToken(licence.PrivateKey, "fcm-new");
+            Assert.Equal("fcm-new", Settings.Tokens()[0].FcmToken);
         }
     }
 }

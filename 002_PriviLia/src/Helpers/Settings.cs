@@ -151,7 +151,7 @@ namespace PriviLia.Helpers
                 {
                     licenses.RemoveAll(item => item.PublicKey.Equals(itemToRemove.PublicKey));
 
-                    if (deleteFirebaseToken && itemToRemove.FcmToken != null && licenses.Where(t => t.FcmToken.Equals(itemToRemove.FcmToken)).Count() == 1)
+                    if (deleteFirebaseToken && itemToRemove.FcmToken != null && licenses.Where(t => itemToRemove.FcmToken.Equals(t.FcmToken)).Count() == 0)
                     {
                         firebaseService.DeleteToken(itemToRemove.FcmSenderId, "FCM");
                     }
@@ -170,7 +170,7 @@ namespace PriviLia.Helpers
             {
                 if (license.PrivateKey.Equals(privateKey))
                 {
-                    if (!license.FcmToken.Equals(newFCMToken))
+                    if (license.FcmToken != newFCMToken)
                     {
                         // Update local FCM token to (Token rotation) the new one... 
                         license.FcmToken = newFCMToken;
