@@ -24,10 +24,11 @@ namespace PriviLia.Helpers
                     {
                         return SecureStorage.GetAsync(SECURE_STORAGE_KEY_PASSWORD).Result;
                     }
-                    // On first use a 128-character hex string is stored, and the getter runs again
-                    // to read it back.
-                    SecureStorage.SetAsync(SECURE_STORAGE_KEY_PASSWORD, Utilities.RandomString("0123456789ABCDEF", 128));
-                    return Password;
+                    // On first use a 128-character hex string is stored, and used once the store
+                    // has written it.
+                    var password = Utilities.RandomString("0123456789ABCDEF", 128);
+                    SecureStorage.SetAsync(SECURE_STORAGE_KEY_PASSWORD, password).GetAwaiter().GetResult();
+                    return password;
                 }
 
                 return ForcedPassword;
@@ -44,8 +45,9 @@ namespace PriviLia.Helpers
                     {
                         return SecureStorage.GetAsync(SECURE_STORAGE_KEY_SALT).Result;
                     }
-                    SecureStorage.SetAsync(SECURE_STORAGE_KEY_SALT, Utilities.RandomString("0123456789ABCDEF", 128));
-                    return Salt;
+                    var salt = Utilities.RandomString("0123456789ABCDEF", 128);
+                    SecureStorage.SetAsync(SECURE_STORAGE_KEY_SALT, salt).GetAwaiter().GetResult();
+                    return salt;
                 }
 
                 return ForcedSalt;

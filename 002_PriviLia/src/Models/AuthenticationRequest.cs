@@ -74,6 +74,7 @@ namespace PriviLia.Models
         {
             Timestamp = timestamp;
             ExpirationTimestamp = expirationTimestamp;
+            Challenge = authenticationRequest.Challenge;
             AuthenticationRequest = authenticationRequest;
         }
     }
