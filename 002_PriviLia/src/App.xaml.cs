@@ -58,7 +58,7 @@ namespace PriviLia
         //entrará acá cuando la app se abra por applinks por ios
         public void OnAppLinkRequestReceivediOS(Uri uri)
         {
-            base.OnAppLinkRequestReceived(uri);
+            OnAppLinkRequestReceived(uri);
         }
         protected override async void OnAppLinkRequestReceived(Uri uri)
         {

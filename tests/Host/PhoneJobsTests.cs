@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -11,6 +13,7 @@ using Microsoft.AspNetCore.Builder;
 using OtpNet;
 using PhoneHost;
 using PriviLia.Helpers;
+using PriviLia.ViewModels;
 using Xunit;
 
 namespace Tests.Host
@@ -65,6 +68,17 @@ namespace Tests.Host
             return Run("answer Allow", "scan " + link, "answer OK");
         }
 
+        /// <summary>The view model of the page shown modally on top.</summary>
+        T Shown<T>() => Platform.MainThread.Invoke(() => (T)phone.App.MainPage.Navigation.ModalStack.Last().BindingContext);
+
+        /// <summary>The names of the properties that the page on top changes off the main thread from now on.</summary>
+        List<string> OffMainThreadChanges()
+        {
+            var changes = new List<string>();
+            Shown<INotifyPropertyChanged>().PropertyChanged += (s, e) => { if (!Platform.MainThread.IsCurrent) lock (changes) changes.Add(e.PropertyName); };
+            return changes;
+        }
+
         [Fact]
         public void RefusingTheScreenLockClosesTheApp()
         {
@@ -90,6 +104,17 @@ namespace Tests.Host
             Assert.All(await Licences("carol"), state => Assert.Equal("confirmed", state));
 
             Assert.Contains("-- alert: Error: This link cannot be opened by the app.", phone.Run("link https://app.example/other/thing"));
+        }
+
+        [Fact]
+        public async Task ARegistrationLinkOpenedOnIosRegisters()
+        {
+            await Registered("bob");
+            await NewUser("carol");
+            Platform.MainThread.Invoke(() => phone.App.OnAppLinkRequestReceivediOS(new Uri("https://app.example/reg/?session=carol&code=pw-carol")));
+            Assert.Contains("-- alert: Success:", phone.Run("screen"));
+            Assert.All(await Licences("carol"), state => Assert.Equal("confirmed", state));
+            phone.Run("answer OK");
         }
 
         [Fact]
@@ -143,6 +168,47 @@ namespace Tests.Host
         }
 
         [Fact]
+        public async Task AnsweringAPendingChangesThePageOnTheMainThread()
+        {
+            await Registered("bob");
+            var login = await NewRequest("bob", "AUTHENTICATION");
+            phone.Run("push NotificationReceived");
+            var offMain = OffMainThreadChanges();
+            phone.Run("tap Accept");
+            Assert.Equal("accepted", await State(login.Id));
+            Assert.Empty(offMain);
+        }
+
+        [Fact]
+        public async Task AcceptAndDenyTappedBeforeThePageClosesAnswerOnceAndGoBackOnce()
+        {
+            await Registered("bob");
+            phone.Run("tap ic_menu");
+            var login = await NewRequest("bob", "AUTHENTICATION");
+            phone.Run("push NotificationReceived");
+            var page = Shown<SignaturePageViewModel>();
+            Platform.MainThread.Invoke(() => { page.AcceptCommand.Execute(null); page.DenyCommand.Execute(null); });
+            Assert.StartsWith("== Menu", phone.Run("screen"));
+            Assert.Equal("accepted", await State(login.Id));
+            // Back to the codes: the menu's subscriptions would outlive this phone.
+            phone.Run("back");
+        }
+
+        [Fact]
+        public async Task GoingBackFromAPendingDeniesItAndKeepsThePageBelow()
+        {
+            await Registered("bob");
+            phone.Run("tap ic_menu");
+            var login = await NewRequest("bob", "AUTHENTICATION");
+            phone.Run("push NotificationReceived");
+            // The device's back button, which Prism turns into a back navigation from the page.
+            Platform.MainThread.Invoke(() => Shown<SignaturePageViewModel>().BackCommand.Execute(null));
+            Assert.StartsWith("== Menu", phone.Run("screen"));
+            Assert.Equal("denied", await State(login.Id));
+            phone.Run("back");
+        }
+
+        [Fact]
         public async Task AScannedChallengeAndAnAuthenticationLinkAreAnswered()
         {
             await Registered("bob");
@@ -189,6 +255,29 @@ namespace Tests.Host
             Assert.Contains("label: Terms\nlabel: New terms", Run("back", "push GeneralNotificationOpened challenge=" + second.Challenge));
             phone.Run("tap Reject");
             Assert.Equal("denied", await State(second.Id));
+        }
+
+        [Fact]
+        public async Task AcceptingAGeneralNotificationChangesThePageOnTheMainThread()
+        {
+            await Registered("bob");
+            var notification = await NewRequest("bob", "NOTIFICATION");
+            phone.Run("push GeneralNotificationOpened challenge=" + notification.Challenge);
+            var offMain = OffMainThreadChanges();
+            phone.Run("tap Accept");
+            Assert.Equal("accepted", await State(notification.Id));
+            Assert.Empty(offMain);
+        }
+
+        [Fact]
+        public async Task AGeneralNotificationOpenedOverTheMenuOpensOnePage()
+        {
+            await Registered("bob");
+            phone.Run("tap ic_menu");
+            var notification = await NewRequest("bob", "NOTIFICATION", "Terms", "New terms");
+            Assert.Contains("label: Terms", phone.Run("push GeneralNotificationOpened challenge=" + notification.Challenge));
+            Assert.Equal(1, Platform.MainThread.Invoke(() => phone.App.MainPage.Navigation.ModalStack.Count));
+            Run("tap Reject", "back");
         }
 
         [Fact]

@@ -240,6 +240,7 @@ namespace PriviLia.ViewModels
             MessagingCenter.Unsubscribe<Page>(this.GetType(), "EnteredBackground");
             MessagingCenter.Unsubscribe<Page, Dictionary<string,string>>(this.GetType(), "NotificationReceived");
             MessagingCenter.Unsubscribe<Page, Dictionary<string,string>>(this.GetType(), "TokenRefreshed");
+            MessagingCenter.Unsubscribe<Page, Dictionary<string,string>>(this.GetType(), "GeneralNotificationOpened");
             MessagingCenter.Unsubscribe<Page>(this.GetType(), "OnPasswordVerified");
             MessagingCenter.Unsubscribe<Page>(this.GetType(), "OnVerifyPendingsTimeout");
             MessagingCenter.Unsubscribe<Page>(this.GetType(), "Destroy");

@@ -161,13 +161,13 @@ namespace PriviLia.ViewModels
         }
 
         /// <summary>
-        /// The command returns at once and the work runs on a thread-pool thread. Property changes
-        /// and navigation inside Sign then happen off the UI thread, and exceptions escaping
-        /// AcceptAsync are not observed here.
+        /// The command returns at once and the work is queued on the UI thread, so property
+        /// changes and navigation inside Sign happen there, and an exception escaping AcceptAsync
+        /// surfaces on that thread.
         /// </summary>
         private void Accept()
         {
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await AcceptAsync();
             });
@@ -175,7 +175,7 @@ namespace PriviLia.ViewModels
 
         private void Reject()
         {
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await RejectAsync();                
             });

@@ -79,6 +79,7 @@ namespace PriviLia.ViewModels
         /// deny only while it is still PENDING.
         /// </summary>
         private ResultEnum Result = ResultEnum.PENDING;
+        private bool _left = false;
 
         private string _title = "";
         private string _body = "";
@@ -177,18 +178,22 @@ namespace PriviLia.ViewModels
 
         void Accept()
         {
+            // Only the first choice counts.
+            if (Result != ResultEnum.PENDING)
+                return;
             // Set before the work starts so a later background event or navigation away does not
             // also run the deny task.
             Result = ResultEnum.ACCEPTED;
             Task.Run(() =>
             {
-                IsLoading = true;
+                Device.BeginInvokeOnMainThread(() => IsLoading = true);
                 try
                 {
                     // _allowTask must be an unstarted Task from the "allowTask" parameter. It runs
                     // on this pool thread, and the page goes back only after it completes. If it
                     // throws, no result is sent back.
                     _allowTask.RunSynchronously();
+                    _allowTask.GetAwaiter().GetResult();
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         NavigationParameters naviParams = new NavigationParameters();
@@ -199,19 +204,21 @@ namespace PriviLia.ViewModels
                 }
                 finally
                 {
-                    IsLoading = false;
+                    Device.BeginInvokeOnMainThread(() => IsLoading = false);
                 }
             });
         }
 
         void Deny()
         {
+            if (Result != ResultEnum.PENDING)
+                return;
             // Marked first, as in Accept, so the background and navigated-from handlers do not
             // call Deny a second time.
             Result = ResultEnum.DENIED;
             Task.Run(() =>
             {
-                IsLoading = true;
+                Device.BeginInvokeOnMainThread(() => IsLoading = true);
                 try
                 {
                     _denyTask.RunSynchronously();
@@ -219,13 +226,15 @@ namespace PriviLia.ViewModels
                     {
                         NavigationParameters naviParams = new NavigationParameters();
                         naviParams.Add(SIGNATURE_PAGE_RESULT, RESULT_DENIED);
-                        _navigationService.GoBackAsync(naviParams);
+                        // A page already left is not gone back from again.
+                        if (!_left)
+                            _navigationService.GoBackAsync(naviParams);
                         Utilities.setSigning(false);
                     });
                 }
                 finally
                 {
-                    IsLoading = false;
+                    Device.BeginInvokeOnMainThread(() => IsLoading = false);
                 }
             });
 
@@ -277,6 +286,7 @@ namespace PriviLia.ViewModels
             // first so it no longer fires for a page that is gone.
             MessagingCenter.Unsubscribe<Page>(GetType(), "EnteredBackground");
             Utilities.setSigning(false);
+            _left = true;
             if (Result == ResultEnum.PENDING)
                 Deny();
         }
