@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Newtonsoft.Json;
@@ -14,9 +15,10 @@ namespace PriviLia.Helpers
     public class ServerConnectivityHelper {
         
         public static event EventHandler<OnNetworkUsageChangedEventArgs> OnNetworkUsageChanged;
-        private int _connections = 0;
+        private static int _connections = 0;
         /// <summary>
-        /// One static client is shared by all instances, with a 10000 ms (10 s) timeout.
+        /// One static client is shared by all instances, with a 10000 ms (10 s) timeout; each
+        /// request takes the helper's own timeout in seconds instead.
         /// </summary>
         private static readonly RestClient restClient = new RestClient()
         {
@@ -36,7 +38,7 @@ namespace PriviLia.Helpers
 		        // The counter rises before the event, so Active is true while any request runs.
 		        // The paired decrement in finally runs even when Execute throws, so Active drops
 		        // to false once the last request ends.
-		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = ++_connections>0, Uri = uri});
+		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = Interlocked.Increment(ref _connections)>0, Uri = uri});
 		        if(queryParameters == null) queryParameters = new Dictionary<string, string>();
 		        // Missing arguments get empty defaults, so the loops and the body parameter never
 		        // see null.
@@ -44,6 +46,7 @@ namespace PriviLia.Helpers
 		        if(headers == null) headers = new Dictionary<string, string>();
 		        restClient.BaseUrl = uri;
 		        var request = new RestRequest(method);
+		        request.Timeout = Timeout * 1000;
 		        foreach (var query in queryParameters)
 		        {
 			        request.AddQueryParameter(query.Key, query.Value);
@@ -58,7 +61,7 @@ namespace PriviLia.Helpers
 	        }
 	        finally
 	        {
-		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = --_connections>0, Uri = uri});
+		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = Interlocked.Decrement(ref _connections)>0, Uri = uri});
 	        }
         }
     }

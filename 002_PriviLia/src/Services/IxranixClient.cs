@@ -405,8 +405,7 @@ namespace PriviLia.Services
         }
 
         /// <summary>
-        /// Returns null for any non-200. A JSON error is swallowed, giving an empty list or only
-        /// the licences added before it.
+        /// Returns null for any non-200, and for a body that is not a licence list.
         /// </summary>
         public IList<License> GetLicenses(string accessToken)
         {
@@ -445,7 +444,7 @@ namespace PriviLia.Services
             }
             catch (JsonException)
             {
-
+                return null;
             }
 
             return licenses;

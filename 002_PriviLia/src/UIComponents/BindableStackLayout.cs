@@ -9,9 +9,11 @@ namespace PriviLia.UIComponents
     /// </summary>
     class BindableStackLayout : StackLayout
     {
+        NotifyCollectionChangedEventHandler _itemsChanged;
+
         /// <summary>
         /// Only changes made after a collection is assigned are mirrored. Views already in it are
-        /// not added, and a collection that is later replaced keeps its handler.
+        /// not added, and a collection that is later replaced or cleared loses its handler.
         /// </summary>
         public static readonly BindableProperty ItemsProperty = BindableProperty.Create(
             propertyName: "Items",
@@ -20,7 +22,8 @@ namespace PriviLia.UIComponents
             defaultValue: default(ObservableCollection<View>),
             propertyChanged: (b, o, n) =>
             {
-                (n as ObservableCollection<View>).CollectionChanged += (coll, arg) =>
+                if (o is ObservableCollection<View> old) old.CollectionChanged -= (b as BindableStackLayout)._itemsChanged;
+                if (n is ObservableCollection<View> items) items.CollectionChanged += (b as BindableStackLayout)._itemsChanged = (coll, arg) =>
                 {
                     // Only Add and Remove reach Children. Replace, Move and Reset leave Children
                     // unchanged, so those edits are not shown.

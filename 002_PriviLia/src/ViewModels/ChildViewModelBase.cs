@@ -302,14 +302,14 @@ namespace PriviLia.ViewModels
                         }
                         else
                         {
-                            OpenScanner();
+                            await OpenScanner();
                         }
                     });
                 }
             }
             else
             {
-                OpenScanner();
+                await OpenScanner();
             }
         }
     }
