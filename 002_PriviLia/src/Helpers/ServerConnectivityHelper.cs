@@ -17,8 +17,7 @@ namespace PriviLia.Helpers
         public static event EventHandler<OnNetworkUsageChangedEventArgs> OnNetworkUsageChanged;
         private static int _connections = 0;
         /// <summary>
-        /// One static client is shared by all instances, with a 10000 ms (10 s) timeout; each
-        /// request takes the helper's own timeout in seconds instead.
+        /// One static client is shared by all instances, with a 10000 ms (10 s) timeout.
         /// </summary>
         private static readonly RestClient restClient = new RestClient()
         {
@@ -46,7 +45,6 @@ namespace PriviLia.Helpers
 		        if(headers == null) headers = new Dictionary<string, string>();
 		        restClient.BaseUrl = uri;
 		        var request = new RestRequest(method);
-		        request.Timeout = Timeout * 1000;
 		        foreach (var query in queryParameters)
 		        {
 			        request.AddQueryParameter(query.Key, query.Value);
