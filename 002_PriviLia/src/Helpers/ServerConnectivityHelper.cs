@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Newtonsoft.Json;
@@ -14,7 +15,7 @@ namespace PriviLia.Helpers
     public class ServerConnectivityHelper {
         
         public static event EventHandler<OnNetworkUsageChangedEventArgs> OnNetworkUsageChanged;
-        private int _connections = 0;
+        private static int _connections = 0;
         /// <summary>
         /// One static client is shared by all instances, with a 10000 ms (10 s) timeout.
         /// </summary>
@@ -36,7 +37,7 @@ namespace PriviLia.Helpers
 		        // The counter rises before the event, so Active is true while any request runs.
 		        // The paired decrement in finally runs even when Execute throws, so Active drops
 		        // to false once the last request ends.
-		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = ++_connections>0, Uri = uri});
+		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = Interlocked.Increment(ref _connections)>0, Uri = uri});
 		        if(queryParameters == null) queryParameters = new Dictionary<string, string>();
 		        // Missing arguments get empty defaults, so the loops and the body parameter never
 		        // see null.
@@ -58,7 +59,7 @@ namespace PriviLia.Helpers
 	        }
 	        finally
 	        {
-		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = --_connections>0, Uri = uri});
+		        if(OnNetworkUsageChanged!=null) OnNetworkUsageChanged.Invoke(Xamarin.Forms.Application.Current, new OnNetworkUsageChangedEventArgs() { Active = Interlocked.Decrement(ref _connections)>0, Uri = uri});
 	        }
         }
     }
