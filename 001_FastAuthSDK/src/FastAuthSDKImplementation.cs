@@ -82,7 +82,7 @@ namespace FastAuthSDK
 
         public async Task SignAsync(AuthenticationChallenge challenge, bool? allowAnyHTTPSCertificate = null, string serverPublicKey = null, IList<string> licenseTags = null)
         {
-            var (licenses, signatures, serverUrl) = await GetSignaturesAync(challenge, licenseTags);
+            var (licenses, signatures, serverUrl) = await GetSignaturesAsync(challenge, licenseTags);
 
             if (signatures.Count() > 0) // License verified
             {
@@ -99,7 +99,7 @@ namespace FastAuthSDK
 
         public async Task SignAsync(TransactionChallenge challenge, bool? allowAnyHTTPSCertificate = null, string serverPublicKey = null, IList<string> licenseTags = null)
         {
-            var (licenses, signatures, serverUrl) = await GetSignaturesAync(challenge, licenseTags);
+            var (licenses, signatures, serverUrl) = await GetSignaturesAsync(challenge, licenseTags);
             if (signatures.Count() > 0)
             {
                 allowAnyHTTPSCertificate ??= licenses.Any(license => license.AllowsAnyHTTPSCertificate == true);
@@ -115,7 +115,7 @@ namespace FastAuthSDK
 
         public async Task SignAsync(NotificationChallenge challenge, bool? allowAnyHTTPSCertificate = null, string serverPublicKey = null, IList<string> licenseTags = null)
         {
-            var (licenses, signatures, serverUrl) = await GetSignaturesAync(challenge, licenseTags);
+            var (licenses, signatures, serverUrl) = await GetSignaturesAsync(challenge, licenseTags);
             if (signatures.Count() > 0)
             {
                 allowAnyHTTPSCertificate ??= licenses.Any(license => license.AllowsAnyHTTPSCertificate == true);
@@ -148,7 +148,7 @@ namespace FastAuthSDK
 
         public async Task DenyAsync(AuthenticationChallenge challenge, bool? allowAnyHTTPSCertificate = null, string serverPublicKey = null, IList<string> licenseTags = null)
         {
-            var (licenses, signatures, serverUrl) = await GetSignaturesAync(challenge, licenseTags);
+            var (licenses, signatures, serverUrl) = await GetSignaturesAsync(challenge, licenseTags);
             if (signatures.Count() > 0)
             {
                 allowAnyHTTPSCertificate ??= licenses.Any(license => license.AllowsAnyHTTPSCertificate == true);
@@ -164,7 +164,7 @@ namespace FastAuthSDK
 
         public async Task DenyAsync(TransactionChallenge challenge, bool? allowAnyHTTPSCertificate = null, string serverPublicKey = null, IList<string> licenseTags = null)
         {
-            var (licenses, signatures, serverUrl) = await GetSignaturesAync(challenge, licenseTags);
+            var (licenses, signatures, serverUrl) = await GetSignaturesAsync(challenge, licenseTags);
             if (signatures.Count() > 0)
             {
                 allowAnyHTTPSCertificate ??= licenses.Any(license => license.AllowsAnyHTTPSCertificate == true);
@@ -180,7 +180,7 @@ namespace FastAuthSDK
 
         public async Task DenyAsync(NotificationChallenge challenge, bool? allowAnyHTTPSCertificate = null, string serverPublicKey = null, IList<string> licenseTags = null)
         {
-            var (licenses, signatures, serverUrl) = await GetSignaturesAync(challenge, licenseTags);
+            var (licenses, signatures, serverUrl) = await GetSignaturesAsync(challenge, licenseTags);
             if (signatures.Count() > 0)
             {
                 allowAnyHTTPSCertificate ??= licenses.Any(license => license.AllowsAnyHTTPSCertificate == true);
@@ -319,7 +319,7 @@ namespace FastAuthSDK
             return step - DateTime.UtcNow.Second % step;
         }
 
-        private async Task<(IEnumerable<FastAuthLicense>, IEnumerable<TransactionSignature>, Uri)> GetSignaturesAync(TransactionChallenge challenge, IList<string> licenseTags)
+        private async Task<(IEnumerable<FastAuthLicense>, IEnumerable<TransactionSignature>, Uri)> GetSignaturesAsync(TransactionChallenge challenge, IList<string> licenseTags)
         {
             var licenses = (await Storage.GetFastAuthLicensesAsync(licenseTags)).Where(license => license.Verify(challenge));
             var signatures = licenses.Select(license => license.Sign(challenge));
@@ -334,7 +334,7 @@ namespace FastAuthSDK
             }
         }
 
-        private async Task<(IEnumerable<FastAuthLicense>, IEnumerable<AuthenticationSignature>, Uri)> GetSignaturesAync(AuthenticationChallenge challenge, IList<string> licenseTags)
+        private async Task<(IEnumerable<FastAuthLicense>, IEnumerable<AuthenticationSignature>, Uri)> GetSignaturesAsync(AuthenticationChallenge challenge, IList<string> licenseTags)
         {
             var licenses = (await Storage.GetFastAuthLicensesAsync(licenseTags)).Where(license => license.Verify(challenge));
             var signatures = licenses.Select(license => license.Sign(challenge));
@@ -349,7 +349,7 @@ namespace FastAuthSDK
             }
         }
 
-        private async Task<(IEnumerable<FastAuthLicense>, IEnumerable<NotificationSignature>, Uri)> GetSignaturesAync(NotificationChallenge challenge, IList<string> licenseTags)
+        private async Task<(IEnumerable<FastAuthLicense>, IEnumerable<NotificationSignature>, Uri)> GetSignaturesAsync(NotificationChallenge challenge, IList<string> licenseTags)
         {
             var licenses = (await Storage.GetFastAuthLicensesAsync(licenseTags)).Where(license => license.Verify(challenge));
             var signatures = licenses.Select(license => license.Sign(challenge));

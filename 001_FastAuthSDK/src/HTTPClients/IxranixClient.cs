@@ -104,11 +104,11 @@ namespace FastAuthSDK.HTTPClients
                         System.Net.Security.SslPolicyErrors.None.Equals(sslPolicyErrors) &&
                         cert != null && ServerPublicKey != null)
                   {
-                      String testingZone = Regex.Replace(cert.GetPublicKeyString(), @"\s+", "");
-                      testingZone = Regex.Replace(testingZone, @"\r\n?|\n", "");
+                      String certificatePublicKey = Regex.Replace(cert.GetPublicKeyString(), @"\s+", "");
+                      certificatePublicKey = Regex.Replace(certificatePublicKey, @"\r\n?|\n", "");
 
                       bool result = String.Equals(
-                          testingZone,
+                          certificatePublicKey,
                           ServerPublicKey, StringComparison.OrdinalIgnoreCase);
 
                       if (!result)
@@ -147,9 +147,9 @@ namespace FastAuthSDK.HTTPClients
                   {
                       return false;
                   }
-                  String testingZone = Regex.Replace(cert.GetPublicKeyString(), @"\s+", "");
-                  testingZone = Regex.Replace(testingZone, @"\r\n?|\n", "");
-                  return String.Equals(testingZone, ServerPublicKey, StringComparison.OrdinalIgnoreCase);
+                  String certificatePublicKey = Regex.Replace(cert.GetPublicKeyString(), @"\s+", "");
+                  certificatePublicKey = Regex.Replace(certificatePublicKey, @"\r\n?|\n", "");
+                  return String.Equals(certificatePublicKey, ServerPublicKey, StringComparison.OrdinalIgnoreCase);
               };
 
             HttpClientHandler httpClientHandler = HttpMessageHandlerFactory.HttpMessageHandlerCtor(AllowsAnyHTTPSCertificate);
@@ -534,8 +534,8 @@ namespace FastAuthSDK.HTTPClients
         private async Task<FastAuthLicense> RegisterFastAuthAsync(AuthenticationResponse authenticationResponse, Func<string, Task<string>> getFCMTokenAsync)
         {
             // Start computing keys earlier
-            Task<AsymmetricCipherKeyPair> keyPairsTask = KeyPairsCache.Count > 0 ? KeyPairsCache.Pop() : BouncyCastleUtilities.GenerateKeyPairAsync();
-            Task<AsymmetricCipherKeyPair> transactionSignatureKeyPairsTask = KeyPairsCache.Count > 0 ? KeyPairsCache.Pop() : BouncyCastleUtilities.GenerateKeyPairAsync();
+            Task<AsymmetricCipherKeyPair> keyPairTask = KeyPairsCache.Count > 0 ? KeyPairsCache.Pop() : BouncyCastleUtilities.GenerateKeyPairAsync();
+            Task<AsymmetricCipherKeyPair> transactionSignatureKeyPairTask = KeyPairsCache.Count > 0 ? KeyPairsCache.Pop() : BouncyCastleUtilities.GenerateKeyPairAsync();
 
             for (int i = KeyPairsCache.Count; i < MAX_KEY_PAIRS_CACHE; ++i)
             {
@@ -543,8 +543,8 @@ namespace FastAuthSDK.HTTPClients
             }
 
             FastAuthRegistrationDataResponse registrationData = await GetFastAuthLicenseDataAsync(authenticationResponse.AccessToken);
-            AsymmetricCipherKeyPair keyPairs = await keyPairsTask;
-            AsymmetricCipherKeyPair transactionSignatureKeyPairs = await transactionSignatureKeyPairsTask;
+            AsymmetricCipherKeyPair keyPair = await keyPairTask;
+            AsymmetricCipherKeyPair transactionSignatureKeyPair = await transactionSignatureKeyPairTask;
 
             string fcmToken = null;
 
@@ -560,21 +560,21 @@ namespace FastAuthSDK.HTTPClients
                 }
             }
 
-            string CSRInPEMFormat = BouncyCastleUtilities.CSRInPEMFormatCompatibleWithJson(registrationData.SerialNumber, transactionSignatureKeyPairs, 5);
+            string CSRInPEMFormat = BouncyCastleUtilities.CSRInPEMFormatCompatibleWithJson(registrationData.SerialNumber, transactionSignatureKeyPair, 5);
 
             // Confirm registration
             FastAuthRegistrationConfirmationResponse confirmation = null;
 
             try
             {
-                confirmation = await ConfirmFastAuthLicenseAsync(authenticationResponse.AccessToken, registrationData.SerialNumber, keyPairs.Public, transactionSignatureKeyPairs.Public, CSRInPEMFormat, fcmToken, registrationData.Challenge, BouncyCastleUtilities.Sign(keyPairs.Private, Encoding.UTF8.GetBytes(registrationData.Challenge)));
+                confirmation = await ConfirmFastAuthLicenseAsync(authenticationResponse.AccessToken, registrationData.SerialNumber, keyPair.Public, transactionSignatureKeyPair.Public, CSRInPEMFormat, fcmToken, registrationData.Challenge, BouncyCastleUtilities.Sign(keyPair.Private, Encoding.UTF8.GetBytes(registrationData.Challenge)));
             }
             catch (RegistrationConfirmationException e)
             {
                 if (RegistrationConfirmationException.ErrorCode.CHALLENGE_NOT_FOUND_OR_SIGNED.ToString().Equals(e.Code))
                 {
                     registrationData = await GetFastAuthLicenseDataAsync(authenticationResponse.AccessToken);
-                    confirmation = await ConfirmFastAuthLicenseAsync(authenticationResponse.AccessToken, registrationData.SerialNumber, keyPairs.Public, transactionSignatureKeyPairs.Public, CSRInPEMFormat, fcmToken, registrationData.Challenge, BouncyCastleUtilities.Sign(keyPairs.Private, Encoding.UTF8.GetBytes(registrationData.Challenge)));
+                    confirmation = await ConfirmFastAuthLicenseAsync(authenticationResponse.AccessToken, registrationData.SerialNumber, keyPair.Public, transactionSignatureKeyPair.Public, CSRInPEMFormat, fcmToken, registrationData.Challenge, BouncyCastleUtilities.Sign(keyPair.Private, Encoding.UTF8.GetBytes(registrationData.Challenge)));
                 }
                 else
                 {
@@ -587,7 +587,7 @@ namespace FastAuthSDK.HTTPClients
                 if (e.InnerException is System.IO.IOException)
                 {
                     registrationData = await GetFastAuthLicenseDataAsync(authenticationResponse.AccessToken);
-                    confirmation = await ConfirmFastAuthLicenseAsync(authenticationResponse.AccessToken, registrationData.SerialNumber, keyPairs.Public, transactionSignatureKeyPairs.Public, CSRInPEMFormat, fcmToken, registrationData.Challenge, BouncyCastleUtilities.Sign(keyPairs.Private, Encoding.UTF8.GetBytes(registrationData.Challenge)));
+                    confirmation = await ConfirmFastAuthLicenseAsync(authenticationResponse.AccessToken, registrationData.SerialNumber, keyPair.Public, transactionSignatureKeyPair.Public, CSRInPEMFormat, fcmToken, registrationData.Challenge, BouncyCastleUtilities.Sign(keyPair.Private, Encoding.UTF8.GetBytes(registrationData.Challenge)));
                 }
                 else
                 {
@@ -602,8 +602,8 @@ namespace FastAuthSDK.HTTPClients
                 InstanceLabel = registrationData.InstanceLabel,
                 FcmToken = fcmToken,
                 FcmSenderId = registrationData.FcmSenderId,
-                KeyPair = keyPairs,
-                TSKeyPair = transactionSignatureKeyPairs,
+                KeyPair = keyPair,
+                TSKeyPair = transactionSignatureKeyPair,
                 AccessToken = confirmation.AccessToken,
                 AllowsAnyHTTPSCertificate = AllowsAnyHTTPSCertificate,
                 ServerHTTPSPublicKey = ServerPublicKey

@@ -5,9 +5,9 @@ namespace FastAuthSDK.Models
 {
     public class FCMTokenUpdateChallenge
     {
-        public static FCMTokenUpdateChallenge From(string str)
+        public static FCMTokenUpdateChallenge From(string fcmToken)
         {
-            return new FCMTokenUpdateChallenge(str);
+            return new FCMTokenUpdateChallenge(fcmToken);
         }
 
         public string FCMToken { get; }

@@ -8,10 +8,10 @@ namespace FastAuthSDK.Models
         public IList<License> Licenses { get; }
         public AggregateException AggregateException { get; }
 
-        public RegistrationResult(IList<License> licenses, AggregateException agregateException)
+        public RegistrationResult(IList<License> licenses, AggregateException aggregateException)
         {
             Licenses = licenses;
-            AggregateException = agregateException;
+            AggregateException = aggregateException;
         }
 
         public RegistrationResult(IList<License> licenses) : this(licenses, null)

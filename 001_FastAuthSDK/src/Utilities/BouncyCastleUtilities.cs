@@ -61,13 +61,13 @@ namespace FastAuthSDK.Utilities
             });
         }
 
-        public static string CSRInPEMFormatCompatibleWithJson(String serialNumber, AsymmetricCipherKeyPair transactionSignatureKeyPairs, int maxAttempts = 1)
+        public static string CSRInPEMFormatCompatibleWithJson(String serialNumber, AsymmetricCipherKeyPair transactionSignatureKeyPair, int maxAttempts = 1)
         {
             IDictionary<string, string> jsonData = new Dictionary<string, string>();
             string pem = null;
             while (maxAttempts > 0)
             {
-                pem = BouncyCastleUtilities.ToPEM(BouncyCastleUtilities.CSR(serialNumber, transactionSignatureKeyPairs));
+                pem = BouncyCastleUtilities.ToPEM(BouncyCastleUtilities.CSR(serialNumber, transactionSignatureKeyPair));
                 try
                 {
                     jsonData["csr"] = pem;
