@@ -6,7 +6,7 @@ namespace FastAuthSDK.Exceptions
     {
         public string API { get; }
 
-        public APINotSupportedException(string api, string message, HttpResponseMessage serverResponse) : base(message, (System.Exception)null, serverResponse)
+        public APINotSupportedException(string api, string message, HttpResponseMessage serverResponse) : base(message, null, serverResponse)
         {
             API = api;
         }

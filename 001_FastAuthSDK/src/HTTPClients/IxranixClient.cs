@@ -194,8 +194,7 @@ namespace FastAuthSDK.HTTPClients
             }
 
             HttpClient.BaseAddress = ServerUrl;
-            int timeoutValue = timeout ?? SDKConfiguration.HTTP_TIMEOUT;
-            HttpClient.Timeout = TimeSpan.FromSeconds(timeoutValue);
+            HttpClient.Timeout = TimeSpan.FromSeconds(timeout ?? SDKConfiguration.HTTP_TIMEOUT);
         }
 
         /// <summary>
@@ -336,7 +335,6 @@ namespace FastAuthSDK.HTTPClients
         /// <returns>the notifications</returns>
         public async Task<GetNotificationsResponse> GetNotificationsAsync(string oauth2AccessToken, int page, int pageSize)
         {
-            IList<Notification> result = new List<Notification>();
             string serverResponse = null;
             HttpResponseMessage response = null;
             try
@@ -357,8 +355,7 @@ namespace FastAuthSDK.HTTPClients
                     })
                     };
                     jsonSettings.Converters.Add(new BoolConverter());
-                    GetNotificationsResponse data = JsonConvert.DeserializeObject<GetNotificationsResponse>(serverResponse, jsonSettings);
-                    return data;
+                    return JsonConvert.DeserializeObject<GetNotificationsResponse>(serverResponse, jsonSettings);
                 }
                 else if (response.StatusCode.Equals(HttpStatusCode.NotFound))
                 {
@@ -841,7 +838,7 @@ namespace FastAuthSDK.HTTPClients
         {
             string errorCode = "CHALLENGE_NOT_FOUND_OR_SIGNED";
             string errorMessage = Strings.SignatureErrors.ContainsKey(errorCode) && !string.IsNullOrEmpty(Strings.SignatureErrors[errorCode]) ? Strings.SignatureErrors[errorCode] : "Challenge not found, expired or already signed.";
-            SignatureException exception = new SignatureException(errorCode, errorMessage, (HttpResponseMessage)null);
+            SignatureException exception = new SignatureException(errorCode, errorMessage, null);
 
             foreach (AuthenticationSignature signature in signatures)
             {
@@ -886,7 +883,7 @@ namespace FastAuthSDK.HTTPClients
                 ((IList<IDictionary<string, string>>)payload["signatures"]).Add(new Dictionary<string, string>
                 {
                     { "serial_number", signature.SerialNumber },
-                    { "signature", accepted ? Encoding.UTF8.GetString(Org.BouncyCastle.Utilities.Encoders.Hex.Encode(signature.Signature)) : (String)null},
+                    { "signature", accepted ? Encoding.UTF8.GetString(Org.BouncyCastle.Utilities.Encoders.Hex.Encode(signature.Signature)) : null},
                     { "checksum", Encoding.UTF8.GetString(Org.BouncyCastle.Utilities.Encoders.Hex.Encode(signature.Checksum)) }
                 });
             }

@@ -29,7 +29,7 @@ namespace FastAuthSDK.Models
                 return BouncyCastleUtilities.Verify(license.ServerPublicKey,
                     Encoding.UTF8.GetBytes(string.Join("", Data.All
                         .ToList()
-                        .ConvertAll(new Converter<string, string>(i => i.ToString())).ToArray())), Signature);
+                        .ConvertAll(i => i.ToString()).ToArray())), Signature);
             }
             catch (Exception)
             {
