@@ -8,6 +8,7 @@ using FastAuthSDK.HTTPClients;
 using FastAuthSDK.Models;
 using FastAuthSDK.Storage;
 using FastAuthSDK.i18n;
+using FastAuthSDK.Utilities;
 
 namespace FastAuthSDK
 {
@@ -314,7 +315,7 @@ namespace FastAuthSDK
             return license.Code;
         }
 
-        public int GetOTPSecondsLeft(int step = 30)
+        public int GetOTPSecondsLeft(int step = TOTPUtilities.STEP)
         {
             return step - DateTime.UtcNow.Second % step;
         }

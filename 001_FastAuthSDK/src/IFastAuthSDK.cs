@@ -43,6 +43,6 @@ namespace FastAuthSDK
 
         string GetOTP(TOTPLicense license);
 
-        int GetOTPSecondsLeft(int step = 30);
+        int GetOTPSecondsLeft(int step = TOTPUtilities.STEP);
     }
 }

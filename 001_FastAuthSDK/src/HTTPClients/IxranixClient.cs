@@ -708,7 +708,7 @@ namespace FastAuthSDK.HTTPClients
                     await ConfirmTOTPLicenseAsync(
                         authenticationResponse.AccessToken,
                         registrationData.SerialNumber,
-                        TOTPUtilities.GenerateTOTPFromHex(registrationData.Key, DateTime.UtcNow.AddSeconds(30)));
+                        TOTPUtilities.GenerateTOTPFromHex(registrationData.Key, DateTime.UtcNow.AddSeconds(TOTPUtilities.STEP)));
                 }
                 else
                 {
