@@ -459,7 +459,7 @@ namespace PriviLia.ViewModels
                     title = AppResources.REGISTER_TITLE;
                 }
                 //Instantiate the QR Code Scanner Page
-                NorlaTro qrScanPage = new NorlaTro(options, overlay)
+                CustomScannerPage qrScanPage = new CustomScannerPage(options, overlay)
                 {
                     Title = title
                 };

@@ -415,7 +415,7 @@ namespace PriviLia.ViewModels
                 var scanOptions = new MobileBarcodeScanningOptions { TryHarder = false, AutoRotate = false, TryInverted = false };
                 scanOptions.PossibleFormats.Add(ZXing.BarcodeFormat.QR_CODE);
 
-                var qrScanPage = new NorlaTro(scanOptions, new RegistrationQRScannerOverlayView())
+                var qrScanPage = new CustomScannerPage(scanOptions, new RegistrationQRScannerOverlayView())
                 {
                     Title = AppResources.REGISTER_TITLE
                 };

@@ -7,7 +7,7 @@ using Prism.Commands;
 
 namespace PriviLia.Views.Templates
 {
-    public class NorlaTro  : ZXingScannerPage
+    public class CustomScannerPage : ZXingScannerPage
     {
         bool _onAndroid = Device.RuntimePlatform == Device.Android;
         public bool OnAndroid
@@ -79,7 +79,7 @@ namespace PriviLia.Views.Templates
             }
         }
 
-        public NorlaTro(MobileBarcodeScanningOptions options, View customOverlay) : base(options, customOverlay)
+        public CustomScannerPage(MobileBarcodeScanningOptions options, View customOverlay) : base(options, customOverlay)
         {
             NavigationPage.SetHasNavigationBar(this, Device.RuntimePlatform == Device.iOS);
         }
