@@ -20,8 +20,7 @@ using PriviLia.Views;
 using PriviLia.Views.Templates;
 using Xamarin.Forms;
 using ZXing.Mobile;
-using Con = System.Convert;
-using ACB = Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
+using Org.BouncyCastle.Crypto;
 
 namespace PriviLia.ViewModels
 {
@@ -272,8 +271,8 @@ namespace PriviLia.ViewModels
         private void ConfirmRegistration(IxranixClient ixranixHelper, AuthenticationResult authenticationResult, FastAuthRegistrationData registrationData)
         {
             var fcmToken = (_firebaseService.GetTokenAsync(registrationData.FcmSenderId, "FCM")).Result;
-            ACB keyPair = Utilities.GetKeyPair();
-            ACB tkeyPair = Utilities.GetKeyPair();
+            AsymmetricCipherKeyPair keyPair = Utilities.GetKeyPair();
+            AsymmetricCipherKeyPair tkeyPair = Utilities.GetKeyPair();
 
             if(keyPair == null || tkeyPair == null)
             {
@@ -285,21 +284,21 @@ namespace PriviLia.ViewModels
 
             var (signature, _) = Utilities.Sign(Encoding.UTF8.GetBytes(registrationData.Challenge), privateKeyRSA);
 
-            var flag = Utilities.Verify(Encoding.UTF8.GetBytes(registrationData.Challenge), publicKeyRSA, Con.FromBase64String(signature));
+            var flag = Utilities.Verify(Encoding.UTF8.GetBytes(registrationData.Challenge), publicKeyRSA, Convert.FromBase64String(signature));
 
             if (flag)
             {
-                var publicKey = Con.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(keyPair.Public).ToAsn1Object().GetDerEncoded());
-                var privateKey = Con.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.Private).ToAsn1Object().GetDerEncoded());
+                var publicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(keyPair.Public).ToAsn1Object().GetDerEncoded());
+                var privateKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.Private).ToAsn1Object().GetDerEncoded());
 
-                var tpublicKey = Con.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(tkeyPair.Public).ToAsn1Object().GetDerEncoded());
-                var tprivateKey = Con.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(tkeyPair.Private).ToAsn1Object().GetDerEncoded());
+                var tpublicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(tkeyPair.Public).ToAsn1Object().GetDerEncoded());
+                var tprivateKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(tkeyPair.Private).ToAsn1Object().GetDerEncoded());
 
                 var registrationConfirmation = ixranixHelper.ConfirmFastAuthRegistration(authenticationResult.AccessToken,
                                                     registrationData.SerialNumber,
                                                     publicKey,
                                                     tpublicKey,
-                                                    Utilities.GenerateCSR(Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(Con.FromBase64String(tprivateKey)), Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Con.FromBase64String(tpublicKey)), registrationData.SerialNumber),
+                                                    Utilities.GenerateCSR(Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(Convert.FromBase64String(tprivateKey)), Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Convert.FromBase64String(tpublicKey)), registrationData.SerialNumber),
                                                     fcmToken,
                                                     registrationData.Challenge,
                                                     signature
@@ -442,7 +441,7 @@ namespace PriviLia.ViewModels
             var signer = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA256withRSA");
             signer.Init(false, key);
             
-            var expectedSig = Con.FromBase64String(expectedSignature);
+            var expectedSig = Convert.FromBase64String(expectedSignature);
             var dataInBytes = Encoding.UTF8.GetBytes(data);
             
             signer.BlockUpdate(dataInBytes, 0, dataInBytes.Length);
