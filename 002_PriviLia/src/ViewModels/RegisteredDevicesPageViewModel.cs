@@ -433,7 +433,7 @@ namespace PriviLia.ViewModels
         protected override async Task OpenScanner()
         {
             ScannerDelegate delegado = new ScannerDelegate(_navigationService, _dialogService, _closeApp);
-            if (QRReaders.ZXING.Equals(QRReaders.ZXING))
+            if (Settings.QR_READER.Equals(QRReaders.ZXING))
             {
                 var options = new ZXing.Mobile.MobileBarcodeScanningOptions();
                 options.TryHarder = false; //TryHarder = true: Uses a slower but more thorough decoding technique and looks for more barcodes in an image
@@ -480,7 +480,7 @@ namespace PriviLia.ViewModels
                 };
                 await Application.Current.MainPage.Navigation.PushAsync(qrScanPage);
             }
-            else if (QRReaders.ZXING.Equals(QRReaders.SCANDIT))
+            else if (Settings.QR_READER.Equals(QRReaders.SCANDIT))
             {
                 var ScanditPage = new ScanditScannerPage(delegado);
                 ScanditPage.Title = AppResources.LOGIN_TITLE;

@@ -409,7 +409,7 @@ namespace PriviLia.ViewModels
         {
             var scannerDelegate = new ScannerDelegate(_navigationService, _dialogService, this);
 
-            if (QRReaders.ZXING.Equals(QRReaders.ZXING)) // ZXING
+            if (Helpers.Settings.QR_READER.Equals(QRReaders.ZXING)) // ZXING
             {
                 var scanOptions = new MobileBarcodeScanningOptions { TryHarder = false, AutoRotate = false, TryInverted = false };
                 scanOptions.PossibleFormats.Add(ZXing.BarcodeFormat.QR_CODE);
@@ -429,7 +429,7 @@ namespace PriviLia.ViewModels
                 };
                 await Application.Current.MainPage.Navigation.PushAsync(qrScanPage);
             }
-            else if (QRReaders.ZXING.Equals(QRReaders.SCANDIT)) // SCANDIT
+            else if (Helpers.Settings.QR_READER.Equals(QRReaders.SCANDIT)) // SCANDIT
             {
                 var page = new ScanditScannerPage(scannerDelegate) { Title = AppResources.REGISTER_TITLE };
                 await Application.Current.MainPage.Navigation.PushAsync(page);
