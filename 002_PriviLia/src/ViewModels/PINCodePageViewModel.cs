@@ -13,7 +13,7 @@ namespace PriviLia.ViewModels
 {
     public class PINCodePageViewModel : BindableBase, INavigationAware, INavigatedAware, INavigatingAware
     {
-        int _attemptsLeft = 10;
+        int _attemptsLeft = Settings.APPLICATION_PIN_MAX_ATTEMPTS;
 
         private NavigationParameters _parameters;
 
@@ -250,11 +250,11 @@ namespace PriviLia.ViewModels
                         EnteredPIN = EnteredPIN.Remove(EnteredPIN.Length - 1);
                     }
                 }
-                else if (EnteredPIN.Length < 4)
+                else if (EnteredPIN.Length < Settings.PIN_LEN)
                 {
                     EnteredPIN = EnteredPIN + value;
 
-                    if (EnteredPIN.Length == 4)
+                    if (EnteredPIN.Length == Settings.PIN_LEN)
                     {
                         if (Purpose == "Auth")
                         {
@@ -265,7 +265,7 @@ namespace PriviLia.ViewModels
                             {
                                 Device.BeginInvokeOnMainThread(async () =>
                                 {
-                                    _attemptsLeft = 10;
+                                    _attemptsLeft = Settings.APPLICATION_PIN_MAX_ATTEMPTS;
                                     Settings.ApplicationPINAttemptsLeft = _attemptsLeft;
 
                                     Utilities.StartSessionCheck(_closeAppService, _navigationService);
@@ -312,7 +312,7 @@ namespace PriviLia.ViewModels
                             else if(_firstPIN == EnteredPIN)
                             {
                                 Settings.ApplicationPIN = EnteredPIN;
-                                Settings.ApplicationPINAttemptsLeft = 10;
+                                Settings.ApplicationPINAttemptsLeft = Settings.APPLICATION_PIN_MAX_ATTEMPTS;
 
                                 Utilities.setLoggedIn(true);
                                 Utilities.StartSessionCheck(_closeAppService, _navigationService);
@@ -362,7 +362,7 @@ namespace PriviLia.ViewModels
                             bool isPasswordValidated = PasswordHash.ValidatePassword(EnteredPIN, Settings.ApplicationPIN);
                             if (isPasswordValidated)
                             {
-                                _attemptsLeft = 10;
+                                _attemptsLeft = Settings.APPLICATION_PIN_MAX_ATTEMPTS;
                                 Settings.ApplicationPINAttemptsLeft = _attemptsLeft;
                                 Purpose = "Setup";
                                 Title = AppResources.MSG_PIN_DESIRED;
@@ -425,7 +425,7 @@ namespace PriviLia.ViewModels
 
             if (purpose == "Setup" || purpose == "InitialSetup")
             {
-                _attemptsLeft = 10;
+                _attemptsLeft = Settings.APPLICATION_PIN_MAX_ATTEMPTS;
                 return;
             }
             else
