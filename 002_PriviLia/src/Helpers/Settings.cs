@@ -62,8 +62,7 @@ namespace PriviLia.Helpers
         {
             get
             {
-                var pin = SecureStorage.GetAsync(SECURE_STORAGE_KEY_APPLICATION_PIN).Result;
-                return pin;
+                return SecureStorage.GetAsync(SECURE_STORAGE_KEY_APPLICATION_PIN).Result;
             }
 
             set

@@ -12,8 +12,7 @@ namespace PriviLia.Helpers
         public static string GenerateTOTP(string key)
         {
             Totp totp = new Totp(Base32Encoding.ToBytes(key));
-            string totpString = totp.ComputeTotp(DateTime.UtcNow);
-            return totpString;
+            return totp.ComputeTotp(DateTime.UtcNow);
         }
 
         public static String Hex2Base32(String hexvalue)
