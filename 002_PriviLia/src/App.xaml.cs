@@ -71,7 +71,7 @@ namespace PriviLia
             }
             ILoginService loginService = DependencyService.Get<ILoginService>();
             await loginService.CurrentLoginAsync();
-            if (loginService.IsLoggedIn != null && loginService.IsLoggedIn == true)
+            if (loginService.IsLoggedIn == true)
             {
                 // Links are handled only for a logged-in user without a custom PIN; otherwise they
                 // are ignored.
